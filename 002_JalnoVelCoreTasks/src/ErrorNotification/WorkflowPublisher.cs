@@ -1,0 +1,50 @@
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+
+namespace JalnoVel.Core.Tasks.ErrorNotification
+{
+    /// <summary>
+    /// Starts a workflow with the message body; errors are thrown to the caller.
+    /// </summary>
+    public class WorkflowPublisher : IErrorNotificationTask
+    {
+        public void Run(TaskMessage input, string taskPropertiesJson)
+        {
+            TaskMessage output = new TaskMessage();
+            try
+            {
+                if (string.IsNullOrEmpty(taskPropertiesJson))
+                {
+                    throw new Exception("TaskProperties for WorkflowPublisher cannot be NULL");
+                }
+
+                // Fields are not checked before the client call.
+                WFConfig taskProperties = JsonConvert.DeserializeObject<WFConfig>(taskPropertiesJson);
+
+                JalnoVelClient client = new JalnoVelClient(taskProperties.ConnectionString);
+
+                client.PublishWorkflow(taskProperties.ApplicationDomainName, taskProperties.WorkflowTypeName, taskProperties.PublisherIdentity, 
+                    taskProperties.PublisherSecret, input.MessageBodyJson, taskProperties.CustomProperties);
+
+            }
+            catch(Exception ex)
+            {
+                throw ex;
+            }
+        }
+    }
+    /// <summary>
+    /// Internal properties are not bound by Json.NET default settings.
+    /// </summary>
+    internal class WFConfig
+    {
+        internal string ConnectionString { get; set; }
+        internal string ApplicationDomainName { get; set; }
+        internal string WorkflowTypeName { get; set; }
+        internal string PublisherIdentity { get; set; }
+        internal string PublisherSecret { get; set; }
+        internal Dictionary<string, string> CustomProperties { get; set; }
+    }
+
+}
