@@ -1,4 +1,3 @@
-using JalnoVel.ManagementConsole.Builders;
 using JalnoVel.ManagementConsole.DataSource;
 using JalnoVel.ManagementConsole.DbModels;
 using JalnoVel.ManagementConsole.Models;
@@ -471,7 +470,7 @@ namespace JalnoVel.ManagementConsole
 
 				var appDomains = _dataSource.GetApplicationDomains(_connectionString);
 
-				foreach (var appDomain in appDomains)
+				foreach (ApplicationDomain appDomain in appDomains)
 				{
 					TreeViewItem itemAppDomain = new TreeViewItem();
 					itemAppDomain.Header = appDomain.Name;
@@ -485,7 +484,7 @@ namespace JalnoVel.ManagementConsole
 				treeViewItemMessageTypes.Items.Clear();
 
 				var messageTypes = _dataSource.GetMessageTypes(_connectionString);
-				foreach (var messageType in messageTypes)
+				foreach (MessageType messageType in messageTypes)
 				{
 					TreeViewItem itemMessageType = new TreeViewItem();
 					itemMessageType.Header = messageType.Name;
@@ -499,7 +498,7 @@ namespace JalnoVel.ManagementConsole
 				treeViewItemSubscribers.Items.Clear();
 
 				var subscribers = _dataSource.GetSubscribers(_connectionString);
-				foreach (var subscriber in subscribers)
+				foreach (Subscriber subscriber in subscribers)
 				{
 					TreeViewItem itemSubscriber = new TreeViewItem();
 					itemSubscriber.Header = subscriber.Name;
@@ -513,7 +512,7 @@ namespace JalnoVel.ManagementConsole
 				treeViewItemPublishers.Items.Clear();
 
 				var publishers = _dataSource.GetPublishers(_connectionString);
-				foreach (var publisher in publishers)
+				foreach (Publisher publisher in publishers)
 				{
 					TreeViewItem itemPublisher = new TreeViewItem();
 					itemPublisher.Header = publisher.Name;
@@ -527,7 +526,7 @@ namespace JalnoVel.ManagementConsole
 				treeViewItemSubscriptions.Items.Clear();
 
 				var subscriptions = _dataSource.GetSubscriptions(_connectionString);
-				foreach (var subscription in subscriptions)
+				foreach (Subscription subscription in subscriptions)
 				{
 					TreeViewItem itemSubscription = new TreeViewItem();
 					itemSubscription.Header = subscription.Name;
@@ -541,7 +540,7 @@ namespace JalnoVel.ManagementConsole
 				treeViewItemPublications.Items.Clear();
 
 				var publications = _dataSource.GetPublications(_connectionString);
-				foreach (var publication in publications)
+				foreach (Publication publication in publications)
 				{
 					TreeViewItem itemPublication = new TreeViewItem();
 					itemPublication.Header = publication.Name;
@@ -559,7 +558,7 @@ namespace JalnoVel.ManagementConsole
 				treeViewItemTasks.Items.Clear();
 
 				var tasks = _dataSource.GetTasks(_connectionString);
-				foreach (var task in tasks)
+				foreach (DbModels.Task task in tasks)
 				{
 					TreeViewItem itemTask = new TreeViewItem();
 					itemTask.Header = task.Name;
@@ -573,7 +572,7 @@ namespace JalnoVel.ManagementConsole
 				treeViewItemListeners.Items.Clear();
 
 				var listeners = _dataSource.GetListeners(_connectionString);
-				foreach (var listener in listeners)
+				foreach (Listener listener in listeners)
 				{
 					TreeViewItem itemListener = new TreeViewItem();
 					itemListener.Header = listener.Name;
@@ -587,7 +586,7 @@ namespace JalnoVel.ManagementConsole
 				treeViewItemWorkflowTypes.Items.Clear();
 
 				var workflows = _dataSource.GetWorkflows(_connectionString);
-				foreach (var workflow in workflows)
+				foreach (WorkflowType workflow in workflows)
 				{
 					TreeViewItem itemWorkflowType = new TreeViewItem();
 					itemWorkflowType.Header = workflow.Name;
@@ -616,7 +615,7 @@ namespace JalnoVel.ManagementConsole
 				treeViewItemTracking_ActiveMessages.Items.Clear();
 
 				var activemessages = _dataSource.GetActiveMessages(_connectionString);
-				foreach (var activemessage in activemessages)
+				foreach (ActiveMessage activemessage in activemessages)
 				{
 					TreeViewItem itemaActiveMessage = new TreeViewItem();
 					itemaActiveMessage.Header = activemessage.idMessage;
@@ -634,7 +633,7 @@ namespace JalnoVel.ManagementConsole
 				btnUpdate.IsEnabled = false;
 
 				var orphans = _dataSource.GetOrphans(_connectionString);
-				foreach (var orphan in orphans)
+				foreach (OrphanedMessage orphan in orphans)
 				{
 					TreeViewItem itemaOrphanMessage = new TreeViewItem();
 					itemaOrphanMessage.Header = orphan.idMessage;
@@ -648,7 +647,7 @@ namespace JalnoVel.ManagementConsole
 				treeViewItemTracking_ActiveWF.Items.Clear();
 
 				var activeWorkflows = _dataSource.GetActiveWorkflows(_connectionString);
-				foreach (var activeWorkflow in activeWorkflows)
+				foreach (ActiveWorkflow activeWorkflow in activeWorkflows)
 				{
 					TreeViewItem itemaActiveWorkFlow = new TreeViewItem();
 					itemaActiveWorkFlow.Header = activeWorkflow.idWorkflow;
@@ -662,7 +661,7 @@ namespace JalnoVel.ManagementConsole
 				treeViewItemTracking_OrphanWF.Items.Clear();
 
 				var orphanWorkflows = _dataSource.GetOrphanWorkflows(_connectionString);
-				foreach (var orphanWorkflow in orphanWorkflows)
+				foreach (ActiveWorkflow orphanWorkflow in orphanWorkflows)
 				{
 					TreeViewItem itemaOrphanWorkflow = new TreeViewItem();
 					itemaOrphanWorkflow.Header = orphanWorkflow.idWorkflow;

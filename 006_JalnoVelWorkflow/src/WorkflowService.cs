@@ -141,10 +141,10 @@ namespace JalnoVel.Workflow
                                     TaskMessage incommingTOutput = incommingTask.Run(taskPropsJson);
                                     if (incommingTOutput != null)
                                     {
-                                        // Only an Ok result restarts the workflow. A null output
+                                        // Only a Success result restarts the workflow. A null output
                                         // or any other status leaves it waiting, and it is polled
                                         // again on the next cycle.
-                                        if (incommingTOutput.Status == TaskStatus.Ok)
+                                        if (incommingTOutput.Status == TaskStatus.Success)
                                         {
                                             // The incoming task's output body replaces the
                                             // workflow's message body before the restart is
@@ -269,7 +269,7 @@ namespace JalnoVel.Workflow
                                                 throw new TaskException(taskMessage);
                                             }
 
-                                            if (taskOutput.Status == TaskStatus.Ok)
+                                            if (taskOutput.Status == TaskStatus.Success)
                                             {
                                                 if (pulledTask.CustomProperties == null)
                                                 {
@@ -305,7 +305,7 @@ namespace JalnoVel.Workflow
                                             }
                                             else
                                             {
-                                                // A non-Ok status is handled like a thrown failure,
+                                                // A Failure status is handled like a thrown failure,
                                                 // with the plugin's own message as the error task.
                                                 throw new TaskException(taskOutput);
                                             }
@@ -393,7 +393,7 @@ namespace JalnoVel.Workflow
                                                 throw new TaskException(taskMessage);
                                             }
 
-                                            if (taskOutput.Status == TaskStatus.Ok)
+                                            if (taskOutput.Status == TaskStatus.Success)
                                             {
                                                 if (pulledTask.CustomProperties == null)
                                                 {
@@ -438,7 +438,7 @@ namespace JalnoVel.Workflow
                                                 // copied. OnFailure is not copied here, so the
                                                 // failure-handler branch below is not taken for
                                                 // splitter errors.
-                                                throw new TaskException(new JalnoVel.Core.TaskMessage() { Status = TaskStatus.Error, ErrorMessage = taskOutput.ErrorMessage, TaskIdentifier = taskOutput.TaskIdentifier });
+                                                throw new TaskException(new JalnoVel.Core.TaskMessage() { Status = TaskStatus.Failure, ErrorMessage = taskOutput.ErrorMessage, TaskIdentifier = taskOutput.TaskIdentifier });
                                             }
                                         }
                                     }
@@ -534,11 +534,11 @@ namespace JalnoVel.Workflow
                                         try
                                         {
                                             TaskMessage result = errorTask.Run(taskMessage, taskPropsJson);
-                                            // A handler that reports Ok resets StepID to the
+                                            // A handler that reports Success resets StepID to the
                                             // failed step and publishes success. In this branch
                                             // retryStatus is always true, so the orphan flag is
                                             // false.
-                                            if (result.Status == TaskStatus.Ok)
+                                            if (result.Status == TaskStatus.Success)
                                             {
                                                 pulledTask.StepID = Ex.ErrorTask.TaskIdentifier;
                                                 PublishStep(pulledTask, true, false, !retryStatus, pulledTask.Retries, Ex.ErrorTask.OnFailure);
@@ -698,7 +698,7 @@ namespace JalnoVel.Workflow
             try
             {
                 con = new MySqlConnection(_connectionString);
-                MySqlCommand cmd = new MySqlCommand("SELECT `AssemblyName`,`ClassName`,`AssemblyVersion` FROM `Task` WHERE `idTask` = @idTask", con);
+                MySqlCommand cmd = new MySqlCommand("SELECT `AssemblyName`,`ClassName`,`AssemblyVersion` FROM `task` WHERE `idTask` = @idTask", con);
                 cmd.CommandType = CommandType.Text;
                 cmd.Parameters.AddWithValue("@idTask", taskID);
                 con.Open();

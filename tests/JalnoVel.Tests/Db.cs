@@ -1,0 +1,100 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.ServiceProcess;
+using System.Threading;
+using JalnoVel.ManagementConsole.DataSource;
+using MySql.Data.MySqlClient;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace JalnoVelTests
+{
+    /// <summary>
+    /// The jalnovel database, made once as the console's first-run dialog makes it, on the server
+    /// that JALNOVEL_TEST_SERVER names (tests/run.sh starts a throwaway one).
+    /// </summary>
+    static class Db
+    {
+        public static readonly string Server = System.Environment.GetEnvironmentVariable("JALNOVEL_TEST_SERVER") ?? "Server=127.0.0.1;Port=3306;Uid=root;Pwd=";
+        public static readonly string ConnectionString = Server + ";Database=jalnovel";
+        private static readonly Lazy<MySqlDataSource> source = new Lazy<MySqlDataSource>(() =>
+        {
+            var dataSource = new MySqlDataSource();
+            Execute(Server, "DROP DATABASE IF EXISTS jalnovel");
+            dataSource.CreateDatabase("jalnovel", Server);
+            dataSource.ConfigureDatabase("Database.sql", ConnectionString);
+            return dataSource;
+        });
+
+        public static MySqlDataSource Source => source.Value;
+
+        public static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
+
+        /// <summary>Runs one statement on the jalnovel database (made first if need be); values are @p0, @p1...</summary>
+        public static object Scalar(string sql, params object[] values)
+        {
+            var made = Source;
+            return Execute(ConnectionString, sql, values);
+        }
+
+        private static object Execute(string connectionString, string sql, params object[] values)
+        {
+            using (var connection = new MySqlConnection(connectionString))
+            {
+                var command = new MySqlCommand(sql, connection);
+                for (int i = 0; i < values.Length; i++)
+                {
+                    command.Parameters.AddWithValue("@p" + i, values[i]);
+                }
+                connection.Open();
+                return command.ExecuteScalar();
+            }
+        }
+
+        public static int Count(string sql, params object[] values) => Convert.ToInt32(Scalar(sql, values));
+
+        /// <summary>Waits up to 30 s for a query's count to reach at least the given number.</summary>
+        public static int WaitFor(int expected, string sql, params object[] values)
+        {
+            int count = 0;
+            for (int i = 0; i < 300 && (count = Count(sql, values)) < expected; i++)
+            {
+                Thread.Sleep(100);
+            }
+            return count;
+        }
+
+        public static int LastId(string table) => Count("SELECT MAX(`id" + table + "`) FROM `" + table.ToLower() + "`");
+
+        public static string TempFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Unique("jalnovel"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        public static readonly string CoreTasks = typeof(JalnoVel.Core.Tasks.Workflow.Passthrough).Assembly.GetName().Name;
+        public static readonly string CoreVersion = typeof(JalnoVel.Core.Tasks.Workflow.Passthrough).Assembly.GetName().Version.ToString();
+
+        /// <summary>Registers a core task through the console and returns its id.</summary>
+        public static int Task(string className, string taskProperties)
+        {
+            Source.CreateTask(CoreTasks, "JalnoVel.Core.Tasks." + className, CoreVersion, taskProperties, ConnectionString);
+            return LastId("task");
+        }
+
+        /// <summary>Calls a service's OnStart as mono-service does.</summary>
+        public static void Start(ServiceBase service, params string[] args)
+        {
+            typeof(ServiceBase).GetMethod("OnStart", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, new object[] { args });
+        }
+
+        public static void Stop(ServiceBase service)
+        {
+            typeof(ServiceBase).GetMethod("OnStop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, null);
+        }
+    }
+}
