@@ -56,15 +56,25 @@ namespace JalnoVelTests
 
         public static int Count(string sql, params object[] values) => Convert.ToInt32(Scalar(sql, values));
 
-        /// <summary>Waits up to 30 s for a query's count to reach at least the given number.</summary>
-        public static int WaitFor(int expected, string sql, params object[] values)
+        /// <summary>Waits up to 30 s for the condition to hold; says whether it did.</summary>
+        public static bool Until(Func<bool> condition)
         {
-            int count = 0;
-            for (int i = 0; i < 300 && (count = Count(sql, values)) < expected; i++)
+            for (int i = 0; i < 300; i++)
             {
+                if (condition())
+                {
+                    return true;
+                }
                 Thread.Sleep(100);
             }
-            return count;
+            return condition();
+        }
+
+        /// <summary>Waits up to 30 s for a query's count to reach the given number; returns the count.</summary>
+        public static int WaitFor(int expected, string sql, params object[] values)
+        {
+            Until(() => Count(sql, values) >= expected);
+            return Count(sql, values);
         }
 
         public static int LastId(string table) => Count("SELECT MAX(`id" + table + "`) FROM `" + table.ToLower() + "`");

@@ -41,16 +41,21 @@ namespace JalnoVel.Core.Tasks.ErrorHandler
         }
     }
     /// <summary>
-    /// Internal properties are not bound by Json.NET default settings, so values may arrive as
-    /// null.
+    /// The properties are internal, so JsonProperty is needed for Json.NET to populate them.
     /// </summary>
     internal class PublisherConfig
     {
+        [JsonProperty]
         internal string ConnectionString { get; set; }
+        [JsonProperty]
         internal string ApplicationDomainName { get; set; }
+        [JsonProperty]
         internal string MessageTypeName { get; set; }
+        [JsonProperty]
         internal string PublisherIdentity { get; set; }
+        [JsonProperty]
         internal string PublisherSecret { get; set; }
+        [JsonProperty]
         internal Dictionary<string, string> CustomProperties { get; set; }
     }
 }

@@ -33,16 +33,21 @@ namespace JalnoVel.Core.Tasks.ErrorNotification
         }
     }
     /// <summary>
-    /// Properties are internal, so Json.NET does not bind them by default without attributes or
-    /// custom settings.
+    /// The properties are internal, so JsonProperty is needed for Json.NET to populate them.
     /// </summary>
     internal class PublisherConfig
     {
+        [JsonProperty]
         internal string ConnectionString { get; set; }
+        [JsonProperty]
         internal string ApplicationDomainName { get; set; }
+        [JsonProperty]
         internal string MessageTypeName { get; set; }
+        [JsonProperty]
         internal string PublisherIdentity { get; set; }
+        [JsonProperty]
         internal string PublisherSecret { get; set; }
+        [JsonProperty]
         internal Dictionary<string, string> CustomProperties { get; set; }
     }
 }

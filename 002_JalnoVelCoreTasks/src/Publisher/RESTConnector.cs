@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -64,13 +65,9 @@ namespace JalnoVel.Core.Tasks.Publisher
                 {
                     result = streamReader.ReadToEnd();
                 }
-                // The response text is inserted unescaped, so quotes in it break the intended
-                // JSON.
-                result = "{\"WebResponse\":\"" + result + "\"}";
-
-                // Serializing a string adds another layer of quoting, so the body is a JSON
-                // string, not an object.
-                taskMessage.MessageBodyJson = JsonConvert.SerializeObject(result);
+                // The body is a JSON object holding the response text as a string:
+                // {"WebResponse":"<response text>"}.
+                taskMessage.MessageBodyJson = JsonConvert.SerializeObject(new JObject { ["WebResponse"] = result });
                 taskMessage.Status = TaskStatus.Success;
             }
             catch (Exception ex)

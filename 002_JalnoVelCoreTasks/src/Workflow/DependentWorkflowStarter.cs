@@ -50,12 +50,19 @@ namespace JalnoVel.Core.Tasks.Workflow
     }
     internal class DependentWorkflowStarterConfig
     {
+        [JsonProperty]
         internal string ConnectionString { get; set; }
+        [JsonProperty]
         internal string PublisherIdentity { get; set; }
+        [JsonProperty]
         internal string PublisherSecret { get; set;}
+        [JsonProperty]
         internal string SplitID { get; set; }
+        [JsonProperty]
         internal string WorkflowID { get; set; }
+        [JsonProperty]
         internal string CustomPropertyName { get; set; }
+        [JsonProperty]
         internal string CustomPropertyValue { get; set; }
     }
 

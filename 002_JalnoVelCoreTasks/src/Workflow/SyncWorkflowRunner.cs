@@ -38,12 +38,19 @@ namespace JalnoVel.Core.Tasks.Workflow
     }
     internal class SyncWFConfig
     {
+        [JsonProperty]
         internal string ConnectionString { get; set; }
+        [JsonProperty]
         internal string ApplicationDomainName { get; set; }
+        [JsonProperty]
         internal string WorkflowTypeName { get; set; }
+        [JsonProperty]
         internal string PublisherIdentity { get; set; }
+        [JsonProperty]
         internal string PublisherSecret { get; set; }
+        [JsonProperty]
         internal Dictionary<string, string> CustomProperties { get; set; }
+        [JsonProperty]
         internal string StepIdentifier { get; set; }
     }
 

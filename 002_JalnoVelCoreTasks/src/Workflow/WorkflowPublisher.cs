@@ -38,15 +38,21 @@ namespace JalnoVel.Core.Tasks.Workflow
         }
     }
     /// <summary>
-    /// Internal properties are not bound by Json.NET default settings.
+    /// The properties are internal, so JsonProperty is needed for Json.NET to populate them.
     /// </summary>
     internal class WFConfig
     {
+        [JsonProperty]
         internal string ConnectionString { get; set; }
+        [JsonProperty]
         internal string ApplicationDomainName { get; set; }
+        [JsonProperty]
         internal string WorkflowTypeName { get; set; }
+        [JsonProperty]
         internal string PublisherIdentity { get; set; }
+        [JsonProperty]
         internal string PublisherSecret { get; set; }
+        [JsonProperty]
         internal Dictionary<string, string> CustomProperties { get; set; }
     }
 }
