@@ -17,6 +17,7 @@ namespace JalnoVelTests
         public string Publisher = Db.Unique("publisher");
         public int TypeID;
         public List<string> Subscribers = new List<string>();
+        public List<string> Types = new List<string>();
         public JalnoVelClient Client = new JalnoVelClient(Db.ConnectionString);
 
         private Scenario()
@@ -42,11 +43,17 @@ namespace JalnoVelTests
             return scenario;
         }
 
-        public static Scenario Workflow(JalnoVel.Workflow.BusinessLogic logic)
+        /// <summary>One workflow type per business logic, all in the scenario's domain; Types[0] is Type.</summary>
+        public static Scenario Workflow(params JalnoVel.Workflow.BusinessLogic[] logics)
         {
             var scenario = new Scenario();
-            Db.Source.CreateWorkflow(scenario.Type, scenario.Domain, JsonConvert.SerializeObject(logic), Db.ConnectionString);
-            scenario.TypeID = Db.LastId("workflowType");
+            foreach (var logic in logics)
+            {
+                string type = scenario.Types.Count == 0 ? scenario.Type : Db.Unique("type");
+                Db.Source.CreateWorkflow(type, scenario.Domain, JsonConvert.SerializeObject(logic), Db.ConnectionString);
+                scenario.Types.Add(type);
+            }
+            scenario.TypeID = Db.LastId("workflowType") - logics.Length + 1;
             return scenario;
         }
     }

@@ -65,6 +65,7 @@ namespace JalnoVel.Core.Tasks.ErrorNotification
                 }
                 // GetResponse throws WebException for error status codes.
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                response.Close();
             }
             catch(Exception ex)
             {

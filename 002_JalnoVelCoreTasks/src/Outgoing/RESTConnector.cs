@@ -56,8 +56,10 @@ namespace JalnoVel.Core.Tasks.Outgoing
                     }
                 }
 
-                // The response is neither read nor disposed; error statuses throw.
+                // The response is not read but is closed, so its connection goes back to the pool;
+                // error statuses throw.
                 var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                httpResponse.Close();
             }
             catch (Exception ex)
             {

@@ -58,9 +58,10 @@ namespace JalnoVel.Core.Tasks.Subscriber
                     }
                 }
 
-                // The response is not read or disposed; a non-success status makes GetResponse
-                // throw.
+                // The response is not read but is closed, so its connection goes back to the pool;
+                // a non-success status makes GetResponse throw.
                 var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                httpResponse.Close();
             }
             catch (Exception ex)
             {

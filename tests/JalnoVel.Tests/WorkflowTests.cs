@@ -1,0 +1,275 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using JalnoVel.Core;
+using JalnoVel.Workflow;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using BusinessLogic = JalnoVel.Workflow.BusinessLogic;
+using Step = JalnoVel.Workflow.Task;
+
+namespace JalnoVelTests
+{
+    /// <summary>
+    /// Workflows end to end: the Workflow service started as mono-service starts it, with
+    /// workflows published through JalnoVelClient.
+    /// </summary>
+    public class WorkflowTests
+    {
+        private static readonly int passthrough = Db.Task("Workflow.Passthrough", null);
+
+        private static Step Task(string identifier, int taskID, object properties = null, params string[] next) => new Step
+        {
+            Identifier = identifier,
+            TaskID = taskID,
+            TaskProperties = properties == null ? null : JObject.FromObject(properties),
+            Next = next.Length == 0 ? null : next.ToList(),
+        };
+
+        private static BusinessLogic Logic(Step start, params Step[] tasks) => new BusinessLogic { Start = start, Tasks = tasks.ToList() };
+
+        /// <summary>Runs the Workflow service for the scenario's domain until the check holds.</summary>
+        private static void Run(Scenario flow, Func<bool> done)
+        {
+            var service = new WorkflowService();
+            Db.Start(service, Db.ConnectionString, flow.Domain);
+            try
+            {
+                Assert.True(Db.Until(done));
+            }
+            finally
+            {
+                Db.Stop(service);
+            }
+        }
+
+        private static List<JObject> Events(string typeName) => Db.Count("SELECT COUNT(*) FROM history h JOIN workflowtype t ON t.idWorkflowType = h.idWorkflowType WHERE t.Name = @p0", typeName) == 0
+            ? new List<JObject>()
+            : Rows("SELECT h.Event FROM history h JOIN workflowtype t ON t.idWorkflowType = h.idWorkflowType WHERE t.Name = @p0 ORDER BY h.idHistory", typeName).Select(JObject.Parse).ToList();
+
+        private static List<string> Rows(string sql, params object[] values)
+        {
+            var rows = new List<string>();
+            using (var connection = new MySql.Data.MySqlClient.MySqlConnection(Db.ConnectionString))
+            {
+                var command = new MySql.Data.MySqlClient.MySqlCommand(sql, connection);
+                for (int i = 0; i < values.Length; i++)
+                {
+                    command.Parameters.AddWithValue("@p" + i, values[i]);
+                }
+                connection.Open();
+                using (var reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        rows.Add(reader.GetString(0));
+                    }
+                }
+            }
+            return rows;
+        }
+
+        private static bool Completed(string typeName, string step, int count = 1) =>
+            Events(typeName).Count(e => (string)e["StepID"] == step && (int)e["Success"] == 1) >= count;
+
+        private static int Pending(Scenario flow, string type) => Db.Count("SELECT COUNT(*) FROM workflow w JOIN workflowtype t ON t.idWorkflowType = w.idWorkflowType WHERE t.Name = @p0", type);
+
+        [Fact]
+        public void AWorkflowRunsEveryStepToItsEnd()
+        {
+            string xml = Path.Combine(Db.TempFolder(), "out.xml");
+            var flow = Scenario.Workflow(Logic(Task("A", passthrough, null, "B"),
+                Task("B", Db.Task("Workflow.XmlWriter", null), new { FileName = xml }, "C"),
+                Task("C", Db.Task("Workflow.MySqlDataConnector", null), new { ConnectionString = Db.ConnectionString, CommandText = "SELECT 5 AS five" })));
+            flow.Client.PublishWorkflow(flow.Domain, flow.Type, flow.Publisher, "secret", "{\"order\":1}", null);
+
+            Run(flow, () => Completed(flow.Type, "C"));
+            var events = Events(flow.Type);
+            Assert.Equal(new[] { null, "A", "B", "C" }, events.Select(e => (string)e["StepID"]).ToArray());
+            Assert.Equal(1, (int)events.Last()["WorkflowCompleted"]);
+            Assert.Equal(0, Pending(flow, flow.Type));
+            Assert.Equal("<Root><order>1</order></Root>", File.ReadAllText(xml));
+            string body = Rows("SELECT h.Body FROM history h WHERE h.idWorkflowType = @p0 ORDER BY h.idHistory DESC LIMIT 1", flow.TypeID).Single();
+            Assert.Equal(5, (int)JObject.Parse(body)["C"][0]["Fields"]["five"]);
+        }
+
+        [Fact]
+        public void RunWorkflowReturnsTheResponseOfTheNamedStep()
+        {
+            var flow = Scenario.Workflow(Logic(Task("A", passthrough, null, "B"),
+                Task("B", Db.Task("Workflow.MySqlDataConnector", null), new { ConnectionString = Db.ConnectionString, CommandText = "SELECT 'ok' AS answer" })));
+            var service = new WorkflowService();
+            Db.Start(service, Db.ConnectionString, flow.Domain);
+            try
+            {
+                var response = flow.Client.RunWorkflow(flow.Domain, flow.Type, flow.Publisher, "secret", "{\"q\":1}", null, "B");
+                Assert.Equal("ok", (string)JObject.Parse(response.Body)["B"][0]["Fields"]["answer"]);
+                Assert.Equal(flow.Publisher, (string)JObject.Parse(response.CustomProperties)["PublisherIdentity"]);
+            }
+            finally
+            {
+                Db.Stop(service);
+            }
+        }
+
+        [Fact]
+        public void RunConditionsPickTheNextStepAndASplitterMakesOneBranchPerRow()
+        {
+            var condition = new Func<string, JObject>(kind => JObject.FromObject(new { Evaluator = "#valueof($.MessageBody.kind)", Evaluated = kind, Operator = "stringequals" }));
+            var routed = Logic(Task("A", passthrough, null, "B", "C"), Task("B", passthrough), Task("C", passthrough));
+            routed.Tasks[0].RunCondition = condition("b");
+            routed.Tasks[1].RunCondition = condition("c");
+            var split = Logic(Task("S", Db.Task("Workflow.MySqlDataRowReader", null), new { ConnectionString = Db.ConnectionString, CommandText = "SELECT 1 AS n UNION SELECT 2" }, "D"),
+                Task("D", passthrough));
+            var flow = Scenario.Workflow(routed, split);
+            flow.Client.PublishWorkflow(flow.Domain, flow.Types[0], flow.Publisher, "secret", "{\"kind\":\"c\"}", null);
+            flow.Client.PublishWorkflow(flow.Domain, flow.Types[1], flow.Publisher, "secret", "{\"kind\":\"s\"}", null);
+
+            Run(flow, () => Completed(flow.Types[0], "C") && Completed(flow.Types[1], "D", 2));
+            Assert.DoesNotContain(Events(flow.Types[0]), e => (string)e["StepID"] == "B");
+            var branches = Rows("SELECT CONCAT(h.SplitID, ':', JSON_VALUE(h.Body, '$.S.Fields.n')) FROM history h WHERE h.idWorkflowType = @p0 AND JSON_VALUE(h.Event, '$.StepID') = 'D'", flow.TypeID + 1);
+            Assert.Equal(new[] { "1.1:1", "1.2:2" }, branches.OrderBy(b => b).ToArray());
+            Assert.Equal(0, Pending(flow, flow.Types[1]));
+        }
+
+        [Fact]
+        public void FailedStepsAreRetriedThenOrphanedOrHandled()
+        {
+            int failing = Db.Task("Workflow.XmlWriter", null);
+            string notice = Path.Combine(Db.TempFolder(), "notice.json");
+            var retried = Logic(Task("A", passthrough, null, "B"), Task("B", failing));
+            retried.Tasks[0].TaskRetries = 2;
+            var handled = Logic(Task("A", passthrough, null, "B"), Task("B", failing, null, "C"), Task("C", passthrough), Task("H", Db.Task("Workflow.ErrorHandler.Passthrough", null)));
+            handled.Tasks[0].OnFailure = "H";
+            var notified = Logic(Task("A", passthrough, null, "B"), Task("B", failing), Task("N", Db.Task("ErrorNotification.JsonWriter", null), new { FileName = notice }));
+            notified.OnFailure = "N";
+            var flow = Scenario.Workflow(retried, handled, notified);
+            foreach (string type in flow.Types)
+            {
+                flow.Client.PublishWorkflow(flow.Domain, type, flow.Publisher, "secret", "{\"n\":1}", null);
+            }
+
+            Run(flow, () => Db.Count("SELECT COUNT(*) FROM workflow WHERE Orphan = 1 AND idWorkflowType IN (@p0, @p1)", flow.TypeID, flow.TypeID + 2) == 2
+                && Completed(flow.Types[1], "H") && Completed(flow.Types[1], "C"));
+            var retries = Events(flow.Types[0]).Where(e => (string)e["StepID"] == "B").ToList();
+            Assert.Equal(new[] { 1, 2 }, retries.Select(e => (int)e["Retries"]).ToArray());
+            Assert.Equal(new[] { 0, 1 }, retries.Select(e => (int)e["Orphan"]).ToArray());
+            Assert.Contains("XmlWriter", (string)JObject.Parse(Rows("SELECT CustomProperties FROM workflow WHERE idWorkflowType = @p0", flow.TypeID).Single())["Error"]);
+            Assert.Equal(0, Pending(flow, flow.Types[1]));
+            Assert.Equal("{\"n\":1}", File.ReadAllText(notice));
+            Assert.Equal("N", (string)Events(flow.Types[2]).Last()["StepID"]);
+        }
+
+        [Fact]
+        public void OutgoingStepsParkWorkflowsUntilTheyAreRestarted()
+        {
+            var listener = new HttpListener();
+            int port = 18000 + new Random().Next(1000);
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            var calls = 0;
+            var server = new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    try
+                    {
+                        var context = listener.GetContext();
+                        Interlocked.Increment(ref calls);
+                        context.Response.Close();
+                    }
+                    catch (HttpListenerException)
+                    {
+                    }
+                }
+            }) { IsBackground = true };
+            server.Start();
+
+            var parked = Logic(Task("O", Db.Task("Outgoing.RESTConnector", null), new { Url = "http://127.0.0.1:" + port + "/notify", Method = "GET" }, "P"), Task("P", passthrough));
+            var starter = Logic(Task("R", Db.Task("Workflow.DependentWorkflowStarter", null), null));
+            var flow = Scenario.Workflow(parked, starter);
+            starter.Start.TaskProperties = JObject.FromObject(new { ConnectionString = Db.ConnectionString, PublisherIdentity = flow.Publisher, PublisherSecret = "secret", CustomPropertyName = "Order", CustomPropertyValue = "3" });
+            Db.Source.UpdateWorkflowType(flow.TypeID + 1, Newtonsoft.Json.JsonConvert.SerializeObject(starter), Db.ConnectionString);
+            for (int order = 1; order <= 3; order++)
+            {
+                flow.Client.PublishWorkflow(flow.Domain, flow.Type, flow.Publisher, "secret", "{\"step\":\"first\"}", new Dictionary<string, string> { { "Order", order.ToString() } });
+            }
+            string Workflow(int order) => Rows("SELECT idWorkflow FROM history WHERE idWorkflowType = @p0 AND JSON_VALUE(CustomProperties, '$.Order') = @p1 LIMIT 1", flow.TypeID, order.ToString()).Single();
+
+            var service = new WorkflowService();
+            Db.Start(service, Db.ConnectionString, flow.Domain);
+            try
+            {
+                Assert.Equal(3, Db.WaitFor(3, "SELECT COUNT(*) FROM workflow WHERE idWorkflowType = @p0 AND Orphan = 1", flow.TypeID));
+                Assert.Equal(3, calls);
+                flow.Client.RestartWorkflow(flow.Publisher, "secret", "{\"step\":\"restarted\"}", Workflow(1));
+                flow.Client.RestartWorkflowsByProperty(flow.Publisher, "secret", "Order", "2", "{\"step\":\"by property\"}");
+                flow.Client.PublishWorkflow(flow.Domain, flow.Types[1], flow.Publisher, "secret", "{\"step\":\"dependent\"}", null);
+                Assert.True(Db.Until(() => Completed(flow.Type, "P", 3)));
+            }
+            finally
+            {
+                Db.Stop(service);
+                listener.Stop();
+            }
+            var bodies = Rows("SELECT CONCAT(JSON_VALUE(CustomProperties, '$.Order'), ':', JSON_VALUE(Body, '$.step')) FROM history WHERE idWorkflowType = @p0 AND JSON_VALUE(Event, '$.StepID') = 'P'", flow.TypeID);
+            Assert.Equal(new[] { "1:restarted", "2:by property", "3:dependent" }, bodies.OrderBy(b => b).ToArray());
+            Assert.Throws<MySql.Data.MySqlClient.MySqlException>(() => flow.Client.RestartWorkflow(flow.Publisher, "wrong", "{}", Workflow(1)));
+        }
+
+        [Fact]
+        public void WaitingStepsGoOnOnceTheirIncomingTaskSucceeds()
+        {
+            Db.Source.CreateTask("JalnoVel.Tests", typeof(IncomingReply).FullName, "1.0.0.0", null, Db.ConnectionString);
+            var waiting = Logic(Task("A", passthrough, null, "B"), Task("B", passthrough));
+            waiting.Start.IncommingTaskID = Db.LastId("task");
+            waiting.Start.IncommingTaskProperties = JObject.FromObject(new { Reply = "{\"answer\":\"yes\"}" });
+            var flow = Scenario.Workflow(waiting);
+            IncomingReply.Calls = 0;
+            flow.Client.PublishWorkflow(flow.Domain, flow.Type, flow.Publisher, "secret", "{\"question\":1}", null);
+
+            Run(flow, () => Completed(flow.Type, "B"));
+            Assert.True(IncomingReply.Calls >= 2);
+            string body = Rows("SELECT Body FROM history WHERE idWorkflowType = @p0 AND JSON_VALUE(Event, '$.StepID') = 'B'", flow.TypeID).Single();
+            Assert.Equal("yes", (string)JObject.Parse(body)["answer"]);
+        }
+
+        [Fact]
+        public void AStepPublishesAnotherWorkflow()
+        {
+            var second = Logic(Task("Z", passthrough));
+            var first = Logic(Task("A", Db.Task("Workflow.WorkflowPublisher", null), null));
+            var flow = Scenario.Workflow(second, first);
+            first.Start.TaskProperties = JObject.FromObject(new { ConnectionString = Db.ConnectionString, ApplicationDomainName = flow.Domain, WorkflowTypeName = flow.Types[0],
+                PublisherIdentity = flow.Publisher, PublisherSecret = "secret", CustomProperties = new { Origin = "first" } });
+            Db.Source.UpdateWorkflowType(flow.TypeID + 1, Newtonsoft.Json.JsonConvert.SerializeObject(first), Db.ConnectionString);
+            flow.Client.PublishWorkflow(flow.Domain, flow.Types[1], flow.Publisher, "secret", "{\"n\":1}", null);
+
+            Run(flow, () => Completed(flow.Types[0], "Z"));
+            string properties = Rows("SELECT CustomProperties FROM history WHERE idWorkflowType = @p0 LIMIT 1", flow.TypeID).Single();
+            Assert.Equal("first", (string)JObject.Parse(properties)["Origin"]);
+        }
+    }
+
+    /// <summary>
+    /// The user's incoming task for the waiting test: refuses its first call, then replies with
+    /// the body its task properties name.
+    /// </summary>
+    public class IncomingReply : IIncommingTask
+    {
+        public static int Calls;
+
+        public TaskMessage Run(string taskPropertiesJson)
+        {
+            bool ready = Interlocked.Increment(ref Calls) > 1;
+            return new TaskMessage
+            {
+                Status = ready ? TaskStatus.Success : TaskStatus.Failure,
+                MessageBodyJson = (string)JObject.Parse(taskPropertiesJson)["Reply"],
+            };
+        }
+    }
+}
