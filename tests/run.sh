@@ -4,6 +4,7 @@
 # folder and stopped afterwards. The tests (re)create the `jalnovel` database on that server.
 set -euo pipefail
 cd "$(dirname "$0")/.."
+export PATH="$PATH:/usr/sbin"
 dotnet build JalnoVel.sln
 if [ -z "${JALNOVEL_TEST_SERVER:-}" ]; then
   data=$(mktemp -d)
