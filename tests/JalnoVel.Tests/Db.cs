@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -44,14 +45,39 @@ namespace JalnoVelTests
         {
             using (var connection = new MySqlConnection(connectionString))
             {
-                var command = new MySqlCommand(sql, connection);
-                for (int i = 0; i < values.Length; i++)
-                {
-                    command.Parameters.AddWithValue("@p" + i, values[i]);
-                }
+                var command = Command(sql, connection, values);
                 connection.Open();
                 return command.ExecuteScalar();
             }
+        }
+
+        /// <summary>The first column of every row a query returns, as text.</summary>
+        public static List<string> Rows(string sql, params object[] values)
+        {
+            var rows = new List<string>();
+            using (var connection = new MySqlConnection(ConnectionString))
+            {
+                var command = Command(sql, connection, values);
+                connection.Open();
+                using (var reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        rows.Add(reader.GetString(0));
+                    }
+                }
+            }
+            return rows;
+        }
+
+        private static MySqlCommand Command(string sql, MySqlConnection connection, object[] values)
+        {
+            var command = new MySqlCommand(sql, connection);
+            for (int i = 0; i < values.Length; i++)
+            {
+                command.Parameters.AddWithValue("@p" + i, values[i]);
+            }
+            return command;
         }
 
         public static int Count(string sql, params object[] values) => Convert.ToInt32(Scalar(sql, values));

@@ -46,31 +46,8 @@ namespace JalnoVelTests
             }
         }
 
-        private static List<JObject> Events(string typeName) => Db.Count("SELECT COUNT(*) FROM history h JOIN workflowtype t ON t.idWorkflowType = h.idWorkflowType WHERE t.Name = @p0", typeName) == 0
-            ? new List<JObject>()
-            : Rows("SELECT h.Event FROM history h JOIN workflowtype t ON t.idWorkflowType = h.idWorkflowType WHERE t.Name = @p0 ORDER BY h.idHistory", typeName).Select(JObject.Parse).ToList();
-
-        private static List<string> Rows(string sql, params object[] values)
-        {
-            var rows = new List<string>();
-            using (var connection = new MySql.Data.MySqlClient.MySqlConnection(Db.ConnectionString))
-            {
-                var command = new MySql.Data.MySqlClient.MySqlCommand(sql, connection);
-                for (int i = 0; i < values.Length; i++)
-                {
-                    command.Parameters.AddWithValue("@p" + i, values[i]);
-                }
-                connection.Open();
-                using (var reader = command.ExecuteReader())
-                {
-                    while (reader.Read())
-                    {
-                        rows.Add(reader.GetString(0));
-                    }
-                }
-            }
-            return rows;
-        }
+        private static List<JObject> Events(string typeName) =>
+            Db.Rows("SELECT h.Event FROM history h JOIN workflowtype t ON t.idWorkflowType = h.idWorkflowType WHERE t.Name = @p0 ORDER BY h.idHistory", typeName).Select(JObject.Parse).ToList();
 
         private static bool Completed(string typeName, string step, int count = 1) =>
             Events(typeName).Count(e => (string)e["StepID"] == step && (int)e["Success"] == 1) >= count;
@@ -92,7 +69,7 @@ namespace JalnoVelTests
             Assert.Equal(1, (int)events.Last()["WorkflowCompleted"]);
             Assert.Equal(0, Pending(flow, flow.Type));
             Assert.Equal("<Root><order>1</order></Root>", File.ReadAllText(xml));
-            string body = Rows("SELECT h.Body FROM history h WHERE h.idWorkflowType = @p0 ORDER BY h.idHistory DESC LIMIT 1", flow.TypeID).Single();
+            string body = Db.Rows("SELECT h.Body FROM history h WHERE h.idWorkflowType = @p0 ORDER BY h.idHistory DESC LIMIT 1", flow.TypeID).Single();
             Assert.Equal(5, (int)JObject.Parse(body)["C"][0]["Fields"]["five"]);
         }
 
@@ -130,7 +107,7 @@ namespace JalnoVelTests
 
             Run(flow, () => Completed(flow.Types[0], "C") && Completed(flow.Types[1], "D", 2));
             Assert.DoesNotContain(Events(flow.Types[0]), e => (string)e["StepID"] == "B");
-            var branches = Rows("SELECT CONCAT(h.SplitID, ':', JSON_VALUE(h.Body, '$.S.Fields.n')) FROM history h WHERE h.idWorkflowType = @p0 AND JSON_VALUE(h.Event, '$.StepID') = 'D'", flow.TypeID + 1);
+            var branches = Db.Rows("SELECT CONCAT(h.SplitID, ':', JSON_VALUE(h.Body, '$.S.Fields.n')) FROM history h WHERE h.idWorkflowType = @p0 AND JSON_VALUE(h.Event, '$.StepID') = 'D'", flow.TypeID + 1);
             Assert.Equal(new[] { "1.1:1", "1.2:2" }, branches.OrderBy(b => b).ToArray());
             Assert.Equal(0, Pending(flow, flow.Types[1]));
         }
@@ -157,7 +134,7 @@ namespace JalnoVelTests
             var retries = Events(flow.Types[0]).Where(e => (string)e["StepID"] == "B").ToList();
             Assert.Equal(new[] { 1, 2 }, retries.Select(e => (int)e["Retries"]).ToArray());
             Assert.Equal(new[] { 0, 1 }, retries.Select(e => (int)e["Orphan"]).ToArray());
-            Assert.Contains("XmlWriter", (string)JObject.Parse(Rows("SELECT CustomProperties FROM workflow WHERE idWorkflowType = @p0", flow.TypeID).Single())["Error"]);
+            Assert.Contains("XmlWriter", (string)JObject.Parse(Db.Rows("SELECT CustomProperties FROM workflow WHERE idWorkflowType = @p0", flow.TypeID).Single())["Error"]);
             Assert.Equal(0, Pending(flow, flow.Types[1]));
             Assert.Equal("{\"n\":1}", File.ReadAllText(notice));
             Assert.Equal("N", (string)Events(flow.Types[2]).Last()["StepID"]);
@@ -197,7 +174,7 @@ namespace JalnoVelTests
             {
                 flow.Client.PublishWorkflow(flow.Domain, flow.Type, flow.Publisher, "secret", "{\"step\":\"first\"}", new Dictionary<string, string> { { "Order", order.ToString() } });
             }
-            string Workflow(int order) => Rows("SELECT idWorkflow FROM history WHERE idWorkflowType = @p0 AND JSON_VALUE(CustomProperties, '$.Order') = @p1 LIMIT 1", flow.TypeID, order.ToString()).Single();
+            string Workflow(int order) => Db.Rows("SELECT idWorkflow FROM history WHERE idWorkflowType = @p0 AND JSON_VALUE(CustomProperties, '$.Order') = @p1 LIMIT 1", flow.TypeID, order.ToString()).Single();
 
             var service = new WorkflowService();
             Db.Start(service, Db.ConnectionString, flow.Domain);
@@ -215,7 +192,7 @@ namespace JalnoVelTests
                 Db.Stop(service);
                 listener.Stop();
             }
-            var bodies = Rows("SELECT CONCAT(JSON_VALUE(CustomProperties, '$.Order'), ':', JSON_VALUE(Body, '$.step')) FROM history WHERE idWorkflowType = @p0 AND JSON_VALUE(Event, '$.StepID') = 'P'", flow.TypeID);
+            var bodies = Db.Rows("SELECT CONCAT(JSON_VALUE(CustomProperties, '$.Order'), ':', JSON_VALUE(Body, '$.step')) FROM history WHERE idWorkflowType = @p0 AND JSON_VALUE(Event, '$.StepID') = 'P'", flow.TypeID);
             Assert.Equal(new[] { "1:restarted", "2:by property", "3:dependent" }, bodies.OrderBy(b => b).ToArray());
             Assert.Throws<MySql.Data.MySqlClient.MySqlException>(() => flow.Client.RestartWorkflow(flow.Publisher, "wrong", "{}", Workflow(1)));
         }
@@ -233,7 +210,7 @@ namespace JalnoVelTests
 
             Run(flow, () => Completed(flow.Type, "B"));
             Assert.True(IncomingReply.Calls >= 2);
-            string body = Rows("SELECT Body FROM history WHERE idWorkflowType = @p0 AND JSON_VALUE(Event, '$.StepID') = 'B'", flow.TypeID).Single();
+            string body = Db.Rows("SELECT Body FROM history WHERE idWorkflowType = @p0 AND JSON_VALUE(Event, '$.StepID') = 'B'", flow.TypeID).Single();
             Assert.Equal("yes", (string)JObject.Parse(body)["answer"]);
         }
 
@@ -249,7 +226,7 @@ namespace JalnoVelTests
             flow.Client.PublishWorkflow(flow.Domain, flow.Types[1], flow.Publisher, "secret", "{\"n\":1}", null);
 
             Run(flow, () => Completed(flow.Types[0], "Z"));
-            string properties = Rows("SELECT CustomProperties FROM history WHERE idWorkflowType = @p0 LIMIT 1", flow.TypeID).Single();
+            string properties = Db.Rows("SELECT CustomProperties FROM history WHERE idWorkflowType = @p0 LIMIT 1", flow.TypeID).Single();
             Assert.Equal("first", (string)JObject.Parse(properties)["Origin"]);
         }
     }
