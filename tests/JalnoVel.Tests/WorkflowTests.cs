@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Threading;
 using JalnoVel.Core;
 using JalnoVel.Workflow;
@@ -52,7 +51,7 @@ namespace JalnoVelTests
         private static bool Completed(string typeName, string step, int count = 1) =>
             Events(typeName).Count(e => (string)e["StepID"] == step && (int)e["Success"] == 1) >= count;
 
-        private static int Pending(Scenario flow, string type) => Db.Count("SELECT COUNT(*) FROM workflow w JOIN workflowtype t ON t.idWorkflowType = w.idWorkflowType WHERE t.Name = @p0", type);
+        private static int Pending(string type) => Db.Count("SELECT COUNT(*) FROM workflow w JOIN workflowtype t ON t.idWorkflowType = w.idWorkflowType WHERE t.Name = @p0", type);
 
         [Fact]
         public void AWorkflowRunsEveryStepToItsEnd()
@@ -67,7 +66,7 @@ namespace JalnoVelTests
             var events = Events(flow.Type);
             Assert.Equal(new[] { null, "A", "B", "C" }, events.Select(e => (string)e["StepID"]).ToArray());
             Assert.Equal(1, (int)events.Last()["WorkflowCompleted"]);
-            Assert.Equal(0, Pending(flow, flow.Type));
+            Assert.Equal(0, Pending(flow.Type));
             Assert.Equal("<Root><order>1</order></Root>", File.ReadAllText(xml));
             string body = Db.Rows("SELECT h.Body FROM history h WHERE h.idWorkflowType = @p0 ORDER BY h.idHistory DESC LIMIT 1", flow.TypeID).Single();
             Assert.Equal(5, (int)JObject.Parse(body)["C"][0]["Fields"]["five"]);
@@ -109,7 +108,7 @@ namespace JalnoVelTests
             Assert.DoesNotContain(Events(flow.Types[0]), e => (string)e["StepID"] == "B");
             var branches = Db.Rows("SELECT CONCAT(h.SplitID, ':', JSON_VALUE(h.Body, '$.S.Fields.n')) FROM history h WHERE h.idWorkflowType = @p0 AND JSON_VALUE(h.Event, '$.StepID') = 'D'", flow.TypeID + 1);
             Assert.Equal(new[] { "1.1:1", "1.2:2" }, branches.OrderBy(b => b).ToArray());
-            Assert.Equal(0, Pending(flow, flow.Types[1]));
+            Assert.Equal(0, Pending(flow.Types[1]));
         }
 
         [Fact]
@@ -135,7 +134,7 @@ namespace JalnoVelTests
             Assert.Equal(new[] { 1, 2 }, retries.Select(e => (int)e["Retries"]).ToArray());
             Assert.Equal(new[] { 0, 1 }, retries.Select(e => (int)e["Orphan"]).ToArray());
             Assert.Contains("XmlWriter", (string)JObject.Parse(Db.Rows("SELECT CustomProperties FROM workflow WHERE idWorkflowType = @p0", flow.TypeID).Single())["Error"]);
-            Assert.Equal(0, Pending(flow, flow.Types[1]));
+            Assert.Equal(0, Pending(flow.Types[1]));
             Assert.Equal("{\"n\":1}", File.ReadAllText(notice));
             Assert.Equal("N", (string)Events(flow.Types[2]).Last()["StepID"]);
         }
@@ -143,29 +142,8 @@ namespace JalnoVelTests
         [Fact]
         public void OutgoingStepsParkWorkflowsUntilTheyAreRestarted()
         {
-            var listener = new HttpListener();
-            int port = 18000 + new Random().Next(1000);
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.Start();
-            var calls = 0;
-            var server = new Thread(() =>
-            {
-                while (listener.IsListening)
-                {
-                    try
-                    {
-                        var context = listener.GetContext();
-                        Interlocked.Increment(ref calls);
-                        context.Response.Close();
-                    }
-                    catch (HttpListenerException)
-                    {
-                    }
-                }
-            }) { IsBackground = true };
-            server.Start();
-
-            var parked = Logic(Task("O", Db.Task("Outgoing.RESTConnector", null), new { Url = "http://127.0.0.1:" + port + "/notify", Method = "GET" }, "P"), Task("P", passthrough));
+            var server = new Server("");
+            var parked = Logic(Task("O", Db.Task("Outgoing.RESTConnector", null), new { server.Url, Method = "GET" }, "P"), Task("P", passthrough));
             var starter = Logic(Task("R", Db.Task("Workflow.DependentWorkflowStarter", null), null));
             var flow = Scenario.Workflow(parked, starter);
             starter.Start.TaskProperties = JObject.FromObject(new { ConnectionString = Db.ConnectionString, PublisherIdentity = flow.Publisher, PublisherSecret = "secret", CustomPropertyName = "Order", CustomPropertyValue = "3" });
@@ -181,7 +159,7 @@ namespace JalnoVelTests
             try
             {
                 Assert.Equal(3, Db.WaitFor(3, "SELECT COUNT(*) FROM workflow WHERE idWorkflowType = @p0 AND Orphan = 1", flow.TypeID));
-                Assert.Equal(3, calls);
+                Assert.Equal(3, server.Requests.Count);
                 flow.Client.RestartWorkflow(flow.Publisher, "secret", "{\"step\":\"restarted\"}", Workflow(1));
                 flow.Client.RestartWorkflowsByProperty(flow.Publisher, "secret", "Order", "2", "{\"step\":\"by property\"}");
                 flow.Client.PublishWorkflow(flow.Domain, flow.Types[1], flow.Publisher, "secret", "{\"step\":\"dependent\"}", null);
@@ -190,7 +168,7 @@ namespace JalnoVelTests
             finally
             {
                 Db.Stop(service);
-                listener.Stop();
+                server.Dispose();
             }
             var bodies = Db.Rows("SELECT CONCAT(JSON_VALUE(CustomProperties, '$.Order'), ':', JSON_VALUE(Body, '$.step')) FROM history WHERE idWorkflowType = @p0 AND JSON_VALUE(Event, '$.StepID') = 'P'", flow.TypeID);
             Assert.Equal(new[] { "1:restarted", "2:by property", "3:dependent" }, bodies.OrderBy(b => b).ToArray());
