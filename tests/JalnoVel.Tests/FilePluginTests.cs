@@ -30,7 +30,7 @@ namespace JalnoVelTests
             var body = JObject.Parse(messages[0].MessageBodyJson);
             Assert.Equal("HDR 1", (string)body["Headers"][0]);
             Assert.Equal("d", (string)body["Rows"][1]["Cells"][1]);
-            Assert.True(File.Exists(input));
+            Assert.False(File.Exists(input));
 
             ISubscriberTask writer = new CoreTasks.Subscriber.FlatFileWriter();
             writer.Run(messages[0], Props(new { FileName = output, FieldDelimiter = "|" }));
@@ -83,7 +83,8 @@ namespace JalnoVelTests
         public void XmlReadersConvertToJsonAndXmlWriterConvertsBack()
         {
             string input = Path.Combine(folder, "in.xml"), output = Path.Combine(Db.TempFolder(), "out.xml");
-            File.WriteAllText(input, "<order><id>7</id></order>");
+            // A declaration gives the same body as a file without one.
+            File.WriteAllText(input, "<?xml version=\"1.0\"?><order><id>7</id></order>");
             IPublisherTask reader = new CoreTasks.Publisher.XmlReader();
             var message = reader.Run(Props(new { FileName = input }))[0];
             Assert.Equal("{\"order\":{\"id\":\"7\"}}", message.MessageBodyJson);
@@ -92,7 +93,7 @@ namespace JalnoVelTests
             writer.Run(message, Props(new { FileName = output, RootElementName = "doc" }));
             Assert.Equal("<doc><order><id>7</id></order></doc>", File.ReadAllText(output));
 
-            File.WriteAllText(Path.Combine(folder, "a.xml"), "<a>1</a>");
+            File.WriteAllText(Path.Combine(folder, "a.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\"?><a>1</a>");
             IPublisherTask multiReader = new CoreTasks.Publisher.XmlMultiFileReader();
             var messages = multiReader.Run(Props(new { DirectoryName = folder }));
             Assert.Single(messages);

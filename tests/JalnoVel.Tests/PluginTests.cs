@@ -50,13 +50,17 @@ namespace JalnoVelTests
 
             IPublisherTask publisher = new CoreTasks.Publisher.MySqlDataConnector();
             var published = publisher.Run(Props(Query(label))).Single();
-            Assert.Equal("[{\"Fields\":{\"n\":1}},{\"Fields\":{\"n\":2}}]", published.MessageBodyJson);
-            Assert.Equal(2, JArray.Parse(publisher.Run(Props(Procedure("plugintest_get", "in_label", label))).Single().MessageBodyJson).Count);
+            Assert.Equal("{\"Records\":[{\"Fields\":{\"n\":1}},{\"Fields\":{\"n\":2}}]}", published.MessageBodyJson);
+            Assert.Equal(2, JObject.Parse(publisher.Run(Props(Procedure("plugintest_get", "in_label", label))).Single().MessageBodyJson)["Records"].Count());
+            Assert.Equal(TaskStatus.Failure, publisher.Run(Props(Query("none"))).Single().Status);
 
             IWorkflowTask connector = new CoreTasks.Workflow.MySqlDataConnector();
             var appended = connector.Run(Message(), Props(Procedure("plugintest_get", "in_label", label)));
             Assert.Equal(TaskStatus.Success, appended.Status);
             Assert.Equal("{\"n\":1,\"step\":[{\"Fields\":{\"n\":1}},{\"Fields\":{\"n\":2}}]}", appended.MessageBodyJson);
+            var noRows = connector.Run(Message(), Props(Query("none")));
+            Assert.Equal(TaskStatus.Success, noRows.Status);
+            Assert.Equal("{\"n\":1,\"step\":null}", noRows.MessageBodyJson);
 
             IWorkflowSplitterTask splitter = new CoreTasks.Workflow.MySqlDataRowReader();
             var split = splitter.Run(Message(), Props(Query(label)));
@@ -65,6 +69,7 @@ namespace JalnoVelTests
             IErrorHandlerTask handler = new CoreTasks.ErrorHandler.MySqlDataConnector();
             var handled = handler.Run(Message("{\"a\":true}", "lookup"), Props(Query(label)));
             Assert.Equal(2, (int)JObject.Parse(handled.MessageBodyJson)["lookup"][1]["Fields"]["n"]);
+            Assert.Equal("{\"a\":true,\"lookup\":null}", handler.Run(Message("{\"a\":true}", "lookup"), Props(Query("none"))).MessageBodyJson);
         }
 
         [Fact]

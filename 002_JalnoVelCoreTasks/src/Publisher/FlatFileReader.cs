@@ -7,8 +7,7 @@ using System.IO;
 namespace JalnoVel.Core.Tasks.Publisher
 {
     /// <summary>
-    /// Reads one flat file into a single message; unlike the other file readers it does not delete
-    /// the file.
+    /// Reads one flat file into a single message and deletes the file after a successful read.
     /// </summary>
     public class FlatFileReader : IPublisherTask
     {
@@ -136,6 +135,7 @@ namespace JalnoVel.Core.Tasks.Publisher
                 }
                 // If nothing was parsed, result is null and the body is "null".
                 taskMessage.MessageBodyJson = JsonConvert.SerializeObject(result);
+                File.Delete(taskConfig.FileName);
                 taskMessage.Status = TaskStatus.Success;
             }
             catch (Exception ex)

@@ -8,7 +8,8 @@ using System.Data;
 namespace JalnoVel.Core.Tasks.Publisher
 {
     /// <summary>
-    /// Runs a query or stored procedure and returns all rows as one JSON array of records.
+    /// Runs a query or stored procedure and returns all rows as one JSON object whose Records
+    /// property holds the array of records.
     /// </summary>
     public class MySqlDataConnector : IPublisherTask
     {
@@ -85,7 +86,7 @@ namespace JalnoVel.Core.Tasks.Publisher
 
                 // With no rows, result stays null and JToken.FromObject throws, so an empty result
                 // set is reported as a failure.
-                taskMessage.MessageBodyJson = JsonConvert.SerializeObject(JToken.FromObject(result));
+                taskMessage.MessageBodyJson = JsonConvert.SerializeObject(new JObject(new JProperty("Records", JToken.FromObject(result))));
                 taskMessage.Status = TaskStatus.Success;
             }
             catch (Exception ex)

@@ -35,7 +35,7 @@ namespace JalnoVel.Core.Tasks.Publisher
                         // loading.
                         doc.XmlResolver = null;
                         doc.LoadXml(fileContent);
-                        string result = JsonConvert.SerializeXmlNode(doc);
+                        string result = JsonConvert.SerializeXmlNode(doc.DocumentElement);
                         taskMessage.MessageBodyJson = result;
                         // The file is deleted only after parsing succeeds; a bad file stops the
                         // loop and stays on disk.

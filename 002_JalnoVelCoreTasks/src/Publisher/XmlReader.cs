@@ -28,7 +28,7 @@ namespace JalnoVel.Core.Tasks.Publisher
                 // External resources are not resolved while loading.
                 doc.XmlResolver = null;
                 doc.LoadXml(fileContent);
-                string result = JsonConvert.SerializeXmlNode(doc);
+                string result = JsonConvert.SerializeXmlNode(doc.DocumentElement);
 
                 taskMessage.MessageBodyJson = result;
 

@@ -94,7 +94,7 @@ namespace JalnoVel.Core.Tasks.Workflow
                 
                 // Example: body {"a":1}, identifier "q1" and one row with id 5 gives
                 // {"a":1,"q1":[{"Fields":{"id":5}}]}.
-                jToken.Children().LastOrDefault().AddAfterSelf(new JProperty(input.TaskIdentifier, JToken.FromObject(records)));
+                jToken.Children().LastOrDefault().AddAfterSelf(new JProperty(input.TaskIdentifier, records == null ? JValue.CreateNull() : JToken.FromObject(records)));
 
                 output.MessageBodyJson = JsonConvert.SerializeObject(jToken);
                 

@@ -17,7 +17,7 @@ namespace JalnoVel.Core.Tasks.Workflow
     {
        public SplitTaskMessage Run(TaskMessage input, string taskPropertiesJson)
         {
-            SplitTaskMessage response = new SplitTaskMessage() { MessageBodyJson = new List<string>() };
+            SplitTaskMessage response = new SplitTaskMessage() { MessageBodyJson = new List<string>(), TaskIdentifier = input.TaskIdentifier };
             MySqlConnection connection = null;
            
             try
