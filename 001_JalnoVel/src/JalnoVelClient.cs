@@ -360,13 +360,9 @@ namespace JalnoVel
                 command.Parameters["@MessageBody"].Direction = ParameterDirection.Input;
 
                 //add the collection of custom properties to a new custom properties collection, handling nulls
-                if (customProperties == null)
-                {
-                    customProperties = new Dictionary<string, string>();
-                }
-                // This mutates the caller's dictionary. It throws ArgumentException if the caller
-                // already supplied a "PublisherIdentity" key, or if the same dictionary is passed
-                // on a second call.
+                customProperties = customProperties == null ? new Dictionary<string, string>() : new Dictionary<string, string>(customProperties);
+                // It throws ArgumentException if the caller already supplied a "PublisherIdentity"
+                // key.
                 customProperties.Add("PublisherIdentity", publisherIdentity);
                 string customPropertiesString = SerializeCustomProperties(customProperties);
                 command.Parameters.AddWithValue("@CustomProperties", customPropertiesString);
@@ -541,12 +537,9 @@ namespace JalnoVel
 
 
                 //add the collection of custom properties to a new custom properties collection, handling nulls
-                if (customProperties == null)
-                {
-                    customProperties = new Dictionary<string, string>();
-                }
-                // As with workflows, a caller-supplied "PublisherIdentity" key, or reuse of the
-                // same dictionary, causes this Add to throw.
+                customProperties = customProperties == null ? new Dictionary<string, string>() : new Dictionary<string, string>(customProperties);
+                // As with workflows, a caller-supplied "PublisherIdentity" key causes this Add to
+                // throw.
                 customProperties.Add("PublisherIdentity", publisherIdentity);
                 string customPropertiesString = SerializeCustomProperties(customProperties);
                 command.Parameters.AddWithValue("@CustomProperties", customPropertiesString);

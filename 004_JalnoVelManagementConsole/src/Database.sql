@@ -334,7 +334,7 @@ BEGIN
   INSERT INTO `workflow` (`UniqueID`, `idWorkflow`, `idWorkflowType`, `CustomProperties`, `StepID`, `Success`, `Body`, `Orphan`, `Retries`, `SplitID`)
   VALUES (UUID(), WorkflowID, v_type, CustomProperties, StepID, Success, MessageBody, 0, 0, '1');
   INSERT INTO `history` (`idWorkflow`, `idWorkflowType`, `SplitID`, `Body`, `CustomProperties`, `Event`)
-  VALUES (WorkflowID, v_type, '1', MessageBody, CustomProperties, JSON_OBJECT('StepID', StepID, 'Success', Success));
+  VALUES (WorkflowID, v_type, '1', MessageBody, CustomProperties, JSON_OBJECT('StepID', StepID, 'Success', CAST(Success AS CHAR)));
 END$$
 
 CREATE PROCEDURE `Orchestration_PullWorkflows`(IN ApplicationDomainName VARCHAR(255))
@@ -383,7 +383,7 @@ BEGIN
   END IF;
   INSERT INTO `history` (`idWorkflow`, `idWorkflowType`, `SplitID`, `Body`, `CustomProperties`, `Event`)
   VALUES (WorkflowID, v_type, In_SplitID, MessageBody, CustomProperties,
-    JSON_OBJECT('StepID', RunStepID, 'Success', Success, 'WorkflowCompleted', WorkflowCompleted, 'Orphan', Orphan, 'Retries', Retries));
+    JSON_OBJECT('StepID', RunStepID, 'Success', CAST(Success AS CHAR), 'WorkflowCompleted', WorkflowCompleted, 'Orphan', Orphan, 'Retries', Retries));
   IF WorkflowCompleted = 0 THEN
     IF Success = 1 AND StepID IS NOT NULL THEN
       SET v_step = '$.Start';

@@ -535,13 +535,15 @@ namespace JalnoVel.Workflow
                                         {
                                             TaskMessage result = errorTask.Run(taskMessage, taskPropsJson);
                                             // A handler that reports Success resets StepID to the
-                                            // failed step and publishes success. In this branch
-                                            // retryStatus is always true, so the orphan flag is
-                                            // false.
+                                            // failed step, takes the handler's body and publishes
+                                            // success, completed when the failed step has no next
+                                            // step. In this branch retryStatus is always true, so
+                                            // the orphan flag is false.
                                             if (result.Status == TaskStatus.Success)
                                             {
                                                 pulledTask.StepID = Ex.ErrorTask.TaskIdentifier;
-                                                PublishStep(pulledTask, true, false, !retryStatus, pulledTask.Retries, Ex.ErrorTask.OnFailure);
+                                                pulledTask.MessageBody = JObject.Parse(result.MessageBodyJson);
+                                                PublishStep(pulledTask, true, !HasNextStep(BL, Ex.ErrorTask.TaskIdentifier), !retryStatus, pulledTask.Retries, Ex.ErrorTask.OnFailure);
                                             }
                                             else
                                             {

@@ -19,12 +19,14 @@ namespace JalnoVelTests
         public void PublishedMessagesArePulledBackWithTheirCustomProperties()
         {
             var bus = Scenario.Messaging(subscribers: 1);
-            bus.Client.PublishMessage(bus.Domain, bus.Type, bus.Publisher, "secret", "{\"n\":1}", new Dictionary<string, string> { { "Region", "north" } });
-            bus.Client.PublishMessage(bus.Domain, bus.Type, bus.Publisher, "secret", "{\"n\":2}", null);
+            var properties = new Dictionary<string, string> { { "Region", "north" } };
+            bus.Client.PublishMessage(bus.Domain, bus.Type, bus.Publisher, "secret", "{\"n\":1}", properties);
+            bus.Client.PublishMessage(bus.Domain, bus.Type, bus.Publisher, "secret", "{\"n\":2}", properties);
 
             var messages = bus.Client.GetSubscribedMessages(bus.Domain, bus.Type, bus.Subscribers[0], "secret");
             Assert.Equal(new[] { 1, 2 }, messages.Select(m => (int)m.Body["n"]).ToArray());
-            Assert.Equal("north", (string)messages[0].CustomProperties["Region"]);
+            Assert.Equal("north", (string)messages[1].CustomProperties["Region"]);
+            Assert.Single(properties);
             Assert.Equal(bus.Publisher, (string)messages[1].CustomProperties["PublisherIdentity"]);
             Assert.Equal(bus.TypeID, messages[0].MessageTypeID);
             Assert.Null(bus.Client.GetSubscribedMessages(bus.Domain, bus.Type, bus.Subscribers[0], "secret"));
@@ -64,30 +66,43 @@ namespace JalnoVelTests
             Assert.Throws<System.FormatException>(() => bus.Client.GetSubscribedMessages(bus.Domain, bus.Type, bus.Subscribers[0], "secret"));
         }
 
+        /// <summary>Runs the Listener service with the task as its listener until it has published; returns what a subscriber takes.</summary>
+        private static IList<JalnoVel.Message> Listen(Scenario bus, int task)
+        {
+            Db.Source.CreateListener(task, bus.TypeID, Db.ConnectionString);
+            Db.Source.CreatePublication(task, bus.TypeID, 0, Db.ConnectionString);
+            var service = new ListenerService();
+            Db.Start(service, Db.ConnectionString, bus.Domain);
+            try
+            {
+                Assert.True(Db.WaitFor(1, "SELECT COUNT(*) FROM message WHERE idMessageType = @p0", bus.TypeID) >= 1);
+            }
+            finally
+            {
+                Db.Stop(service);
+            }
+            return bus.Client.GetSubscribedMessages(bus.Domain, bus.Type, bus.Subscribers[0], "secret");
+        }
+
         [Fact]
         public void ListenerServicePublishesWhatItsPublisherTaskReads()
         {
             var bus = Scenario.Messaging(subscribers: 1);
             string file = Path.Combine(Db.TempFolder(), "in.json");
             File.WriteAllText(file, "{\"order\":42}");
-            int task = Db.Task("Publisher.JsonReader", new JObject { ["FileName"] = file }.ToString());
-            Db.Source.CreateListener(task, bus.TypeID, Db.ConnectionString);
-            Db.Source.CreatePublication(task, bus.TypeID, 0, Db.ConnectionString);
-
-            var service = new ListenerService();
-            Db.Start(service, Db.ConnectionString, bus.Domain);
-            try
-            {
-                Assert.Equal(1, Db.WaitFor(1, "SELECT COUNT(*) FROM message WHERE idMessageType = @p0", bus.TypeID));
-            }
-            finally
-            {
-                Db.Stop(service);
-            }
-            var message = bus.Client.GetSubscribedMessages(bus.Domain, bus.Type, bus.Subscribers[0], "secret").Single();
+            var message = Listen(bus, Db.Task("Publisher.JsonReader", new JObject { ["FileName"] = file }.ToString())).Single();
             Assert.Equal(42, (int)message.Body["order"]);
             Assert.Equal("JalnoVel.Core.Tasks.Publisher.JsonReader", (string)message.CustomProperties["TaskClassName"]);
             Assert.False(File.Exists(file));
+        }
+
+        [Fact]
+        public void AMySqlListenersRowsAreTakenByASubscriber()
+        {
+            var bus = Scenario.Messaging(subscribers: 1);
+            var query = new JObject { ["ConnectionString"] = Db.ConnectionString, ["CommandText"] = "SELECT 3 AS n" };
+            var message = Listen(bus, Db.Task("Publisher.MySqlDataConnector", query.ToString())).First();
+            Assert.Equal(3, (int)message.Body["Records"][0]["Fields"]["n"]);
         }
 
         [Fact]

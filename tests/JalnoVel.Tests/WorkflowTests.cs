@@ -66,6 +66,7 @@ namespace JalnoVelTests
             var events = Events(flow.Type);
             Assert.Equal(new[] { null, "A", "B", "C" }, events.Select(e => (string)e["StepID"]).ToArray());
             Assert.Equal(1, (int)events.Last()["WorkflowCompleted"]);
+            Assert.All(events, e => Assert.Equal(JTokenType.String, e["Success"].Type));
             Assert.Equal(0, Pending(flow.Type));
             Assert.Equal("<Root><order>1</order></Root>", File.ReadAllText(xml));
             string body = Db.Rows("SELECT h.Body FROM history h WHERE h.idWorkflowType = @p0 ORDER BY h.idHistory DESC LIMIT 1", flow.TypeID).Single();
@@ -116,27 +117,36 @@ namespace JalnoVelTests
         {
             int failing = Db.Task("Workflow.XmlWriter", null);
             string notice = Path.Combine(Db.TempFolder(), "notice.json");
+            Db.Source.CreateTransformer("{\"#\":[\"#copy($)\"],\"handled\":true}", Db.ConnectionString);
+            var transformer = Task("H", Db.Task("ErrorHandler.JsonTransformer", null), new { TransformerID = Db.LastId("transformer") });
+            var splitter = Logic(Task("S", Db.Task("Workflow.MySqlDataRowReader", null), new { ConnectionString = Db.ConnectionString, CommandText = "SELECT * FROM missing" }, "D"), Task("D", passthrough));
             var retried = Logic(Task("A", passthrough, null, "B"), Task("B", failing));
             retried.Tasks[0].TaskRetries = 2;
-            var handled = Logic(Task("A", passthrough, null, "B"), Task("B", failing, null, "C"), Task("C", passthrough), Task("H", Db.Task("Workflow.ErrorHandler.Passthrough", null)));
+            var handled = Logic(Task("A", passthrough, null, "B"), Task("B", failing, null, "C"), Task("C", passthrough), transformer);
             handled.Tasks[0].OnFailure = "H";
             var notified = Logic(Task("A", passthrough, null, "B"), Task("B", failing), Task("N", Db.Task("ErrorNotification.JsonWriter", null), new { FileName = notice }));
             notified.OnFailure = "N";
-            var flow = Scenario.Workflow(retried, handled, notified);
+            var handledLast = Logic(Task("A", passthrough, null, "B"), Task("B", failing), transformer);
+            handledLast.Tasks[0].OnFailure = "H";
+            var flow = Scenario.Workflow(splitter, retried, handled, notified, handledLast);
             foreach (string type in flow.Types)
             {
                 flow.Client.PublishWorkflow(flow.Domain, type, flow.Publisher, "secret", "{\"n\":1}", null);
             }
 
-            Run(flow, () => Db.Count("SELECT COUNT(*) FROM workflow WHERE Orphan = 1 AND idWorkflowType IN (@p0, @p1)", flow.TypeID, flow.TypeID + 2) == 2
-                && Completed(flow.Types[1], "H") && Completed(flow.Types[1], "C"));
-            var retries = Events(flow.Types[0]).Where(e => (string)e["StepID"] == "B").ToList();
+            Run(flow, () => Db.Count("SELECT COUNT(*) FROM workflow WHERE Orphan = 1 AND idWorkflowType IN (@p0, @p1, @p2)", flow.TypeID, flow.TypeID + 1, flow.TypeID + 3) == 3
+                && Completed(flow.Types[2], "H") && Completed(flow.Types[2], "C") && Completed(flow.Types[4], "H"));
+            Assert.Contains("missing", (string)JObject.Parse(Db.Rows("SELECT CustomProperties FROM workflow WHERE idWorkflowType = @p0", flow.TypeID).Single())["Error"]);
+            string handledBody = Db.Rows("SELECT Body FROM history WHERE idWorkflowType = @p0 AND JSON_VALUE(Event, '$.StepID') = 'C'", flow.TypeID + 2).Single();
+            Assert.True((bool)JObject.Parse(handledBody)["handled"]);
+            Assert.Equal(1, (int)Events(flow.Types[4]).Last()["WorkflowCompleted"]);
+            var retries = Events(flow.Types[1]).Where(e => (string)e["StepID"] == "B").ToList();
             Assert.Equal(new[] { 1, 2 }, retries.Select(e => (int)e["Retries"]).ToArray());
             Assert.Equal(new[] { 0, 1 }, retries.Select(e => (int)e["Orphan"]).ToArray());
-            Assert.Contains("XmlWriter", (string)JObject.Parse(Db.Rows("SELECT CustomProperties FROM workflow WHERE idWorkflowType = @p0", flow.TypeID).Single())["Error"]);
-            Assert.Equal(0, Pending(flow.Types[1]));
+            Assert.Contains("XmlWriter", (string)JObject.Parse(Db.Rows("SELECT CustomProperties FROM workflow WHERE idWorkflowType = @p0", flow.TypeID + 1).Single())["Error"]);
+            Assert.Equal(0, Pending(flow.Types[2]));
             Assert.Equal("{\"n\":1}", File.ReadAllText(notice));
-            Assert.Equal("N", (string)Events(flow.Types[2]).Last()["StepID"]);
+            Assert.Equal("N", (string)Events(flow.Types[3]).Last()["StepID"]);
         }
 
         [Fact]
@@ -148,9 +158,11 @@ namespace JalnoVelTests
             var flow = Scenario.Workflow(parked, starter);
             starter.Start.TaskProperties = JObject.FromObject(new { ConnectionString = Db.ConnectionString, PublisherIdentity = flow.Publisher, PublisherSecret = "secret", CustomPropertyName = "Order", CustomPropertyValue = "3" });
             Db.Source.UpdateWorkflowType(flow.TypeID + 1, Newtonsoft.Json.JsonConvert.SerializeObject(starter), Db.ConnectionString);
+            var properties = new Dictionary<string, string>();
             for (int order = 1; order <= 3; order++)
             {
-                flow.Client.PublishWorkflow(flow.Domain, flow.Type, flow.Publisher, "secret", "{\"step\":\"first\"}", new Dictionary<string, string> { { "Order", order.ToString() } });
+                properties["Order"] = order.ToString();
+                flow.Client.PublishWorkflow(flow.Domain, flow.Type, flow.Publisher, "secret", "{\"step\":\"first\"}", properties);
             }
             string Workflow(int order) => Db.Rows("SELECT idWorkflow FROM history WHERE idWorkflowType = @p0 AND JSON_VALUE(CustomProperties, '$.Order') = @p1 LIMIT 1", flow.TypeID, order.ToString()).Single();
 
