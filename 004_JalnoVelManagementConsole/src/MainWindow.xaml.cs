@@ -976,9 +976,8 @@ namespace JalnoVel.ManagementConsole
 		public static void UninstallService(string serviceName, string exeName)
 		{
 			var installer = new System.ServiceProcess.ServiceInstaller();
-			// The install context is built from the exe name, and the service is removed by name
-			// only.
-			var ctx = new InstallContext(exeName, null);
+			// The install context writes no log file, and the service is removed by name only.
+			var ctx = new InstallContext();
 			installer.Context = ctx;
 			installer.ServiceName = serviceName;
 			installer.Uninstall(null);
@@ -986,9 +985,6 @@ namespace JalnoVel.ManagementConsole
 
 		private void Connect_Click(object sender, RoutedEventArgs e)
 		{
-			// This read is not used further below.
-			var servicesConfiguration = JsonConvert.DeserializeObject<ServicesConfiguration>(File.ReadAllText(MainWindow.ServicesConfigurationFileName));
-
 			ServiceDialogWindow dlg = new ServiceDialogWindow("Enter Connection String:", string.Empty);
 			var result = dlg.ShowDialog();
 
@@ -1553,8 +1549,10 @@ namespace JalnoVel.ManagementConsole
 									businessLogic.Tasks.Add(task1);
 
 									// The whole business logic, with the new task appended, is
-									// written back in one update.
+									// written back in one update and kept on the selected item, so
+									// a later edit starts from it.
 									_dataSource.UpdateWorkflowType(wfTypeObj.idWorkflowType, JsonConvert.SerializeObject(businessLogic), _connectionString);
+									wfTypeObj.BusinessLogic = JToken.FromObject(businessLogic);
 									MessageBox.Show("Task added successfully to Workflow");
 								}
 								catch (Exception ex)
@@ -1613,6 +1611,7 @@ namespace JalnoVel.ManagementConsole
 										}
 
 										_dataSource.UpdateWorkflowType(workflowType.idWorkflowType, JsonConvert.SerializeObject(businessLogic), _connectionString);
+										workflowType.BusinessLogic = JToken.FromObject(businessLogic);
 										MessageBox.Show("Task updated successfully");
 									}
 									catch (Exception ex)
@@ -1695,6 +1694,7 @@ namespace JalnoVel.ManagementConsole
 										RemoveTaskFromNextList(businessLogic, task.Identifier);
 
 										_dataSource.UpdateWorkflowType(workflowType.idWorkflowType, JsonConvert.SerializeObject(businessLogic), _connectionString);
+										workflowType.BusinessLogic = JToken.FromObject(businessLogic);
 										MessageBox.Show("Task Removed successfully");
 									}
 									catch (Exception ex)

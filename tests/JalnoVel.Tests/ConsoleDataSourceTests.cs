@@ -109,6 +109,8 @@ namespace JalnoVelTests
         [Fact]
         public void MessagesAndWorkflowsAreTrackedAndCanBeOrphanedOrRestarted()
         {
+            Db.Scalar("DELETE FROM history WHERE idMessage IS NOT NULL");
+            Assert.Empty(source.GetMessageIDsFromHistory(cs));
             var bus = Scenario.Messaging(subscribers: 1);
             bus.Client.PublishMessage(bus.Domain, bus.Type, bus.Publisher, "secret", "{\"n\":1}", new Dictionary<string, string> { { "k", "v" } });
             var active = Of<ActiveMessage>(source.GetActiveMessages(cs)).Single(m => m.idMessageType == bus.TypeID);

@@ -889,9 +889,9 @@ namespace JalnoVel.ManagementConsole.DataSource
 
         public List<string> GetMessageIDsFromHistory(string connectionString)
         {
-            // Unlike GetWorkflowIDsFromHistory, this returns null rather than an empty list when
-            // history holds no message IDs, so callers must check for null.
-            List<string> result = null;
+            // Like GetWorkflowIDsFromHistory, this always returns a list, which is empty when
+            // history holds no message IDs.
+            List<string> result = new List<string>();
 
             DbConnection con = new MySqlConnection(connectionString);
             con.Open();
@@ -906,10 +906,6 @@ namespace JalnoVel.ManagementConsole.DataSource
             MySqlDataReader reader = (MySqlDataReader)com.ExecuteReader();
             while (reader.Read())
             {
-                if (result == null)
-                {
-                    result = new List<string>();
-                }
                 string idMessage = reader.GetString(0);
                 result.Add(idMessage);
             }
