@@ -136,14 +136,15 @@ namespace JalnoVelTests
 
             Run(flow, () => Db.Count("SELECT COUNT(*) FROM workflow WHERE Orphan = 1 AND idWorkflowType IN (@p0, @p1, @p2)", flow.TypeID, flow.TypeID + 1, flow.TypeID + 3) == 3
                 && Completed(flow.Types[2], "H") && Completed(flow.Types[2], "C") && Completed(flow.Types[4], "H"));
-            Assert.Contains("missing", (string)JObject.Parse(Db.Rows("SELECT CustomProperties FROM workflow WHERE idWorkflowType = @p0", flow.TypeID).Single())["Error"]);
+            string Error(int typeID) => (string)JObject.Parse(Db.Rows("SELECT CustomProperties FROM workflow WHERE idWorkflowType = @p0", typeID).Single())["Error"];
+            Assert.Contains("missing", Error(flow.TypeID));
             string handledBody = Db.Rows("SELECT Body FROM history WHERE idWorkflowType = @p0 AND JSON_VALUE(Event, '$.StepID') = 'C'", flow.TypeID + 2).Single();
             Assert.True((bool)JObject.Parse(handledBody)["handled"]);
             Assert.Equal(1, (int)Events(flow.Types[4]).Last()["WorkflowCompleted"]);
             var retries = Events(flow.Types[1]).Where(e => (string)e["StepID"] == "B").ToList();
             Assert.Equal(new[] { 1, 2 }, retries.Select(e => (int)e["Retries"]).ToArray());
             Assert.Equal(new[] { 0, 1 }, retries.Select(e => (int)e["Orphan"]).ToArray());
-            Assert.Contains("XmlWriter", (string)JObject.Parse(Db.Rows("SELECT CustomProperties FROM workflow WHERE idWorkflowType = @p0", flow.TypeID + 1).Single())["Error"]);
+            Assert.Contains("XmlWriter", Error(flow.TypeID + 1));
             Assert.Equal(0, Pending(flow.Types[2]));
             Assert.Equal("{\"n\":1}", File.ReadAllText(notice));
             Assert.Equal("N", (string)Events(flow.Types[3]).Last()["StepID"]);
