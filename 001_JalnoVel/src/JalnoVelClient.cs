@@ -361,9 +361,8 @@ namespace JalnoVel
 
                 //add the collection of custom properties to a new custom properties collection, handling nulls
                 customProperties = customProperties == null ? new Dictionary<string, string>() : new Dictionary<string, string>(customProperties);
-                // It throws ArgumentException if the caller already supplied a "PublisherIdentity"
-                // key.
-                customProperties.Add("PublisherIdentity", publisherIdentity);
+                // A "PublisherIdentity" key from the caller is replaced by the publisher's identity.
+                customProperties["PublisherIdentity"] = publisherIdentity;
                 string customPropertiesString = SerializeCustomProperties(customProperties);
                 command.Parameters.AddWithValue("@CustomProperties", customPropertiesString);
                 command.Parameters["@CustomProperties"].Direction = ParameterDirection.Input;
@@ -538,9 +537,8 @@ namespace JalnoVel
 
                 //add the collection of custom properties to a new custom properties collection, handling nulls
                 customProperties = customProperties == null ? new Dictionary<string, string>() : new Dictionary<string, string>(customProperties);
-                // As with workflows, a caller-supplied "PublisherIdentity" key causes this Add to
-                // throw.
-                customProperties.Add("PublisherIdentity", publisherIdentity);
+                // As with workflows, a caller-supplied "PublisherIdentity" key is replaced.
+                customProperties["PublisherIdentity"] = publisherIdentity;
                 string customPropertiesString = SerializeCustomProperties(customProperties);
                 command.Parameters.AddWithValue("@CustomProperties", customPropertiesString);
                 command.Parameters["@CustomProperties"].Direction = ParameterDirection.Input;

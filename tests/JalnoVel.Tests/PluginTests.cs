@@ -52,7 +52,7 @@ namespace JalnoVelTests
             var published = publisher.Run(Props(Query(label))).Single();
             Assert.Equal("{\"Records\":[{\"Fields\":{\"n\":1}},{\"Fields\":{\"n\":2}}]}", published.MessageBodyJson);
             Assert.Equal(2, JObject.Parse(publisher.Run(Props(Procedure("plugintest_get", "in_label", label))).Single().MessageBodyJson)["Records"].Count());
-            Assert.Equal(TaskStatus.Failure, publisher.Run(Props(Query("none"))).Single().Status);
+            Assert.Equal("{\"Records\":[]}", publisher.Run(Props(Query("none"))).Single().MessageBodyJson);
 
             IWorkflowTask connector = new CoreTasks.Workflow.MySqlDataConnector();
             var appended = connector.Run(Message(), Props(Procedure("plugintest_get", "in_label", label)));
@@ -119,9 +119,12 @@ namespace JalnoVelTests
                 ((IOutgoingTask)new CoreTasks.Outgoing.RESTConnector()).Run(Message(), Props(new { server.Url, Method = "GET", Headers = headers }));
                 var handled = ((IErrorHandlerTask)new CoreTasks.ErrorHandler.RESTConnector()).Run(Message(), Props(new { server.Url, Method = "GET" }));
                 Assert.Equal("say \"hi\"", (string)JObject.Parse(handled.MessageBodyJson)["step"]);
-                ((IErrorNotificationTask)new CoreTasks.ErrorNotification.RESTConnector()).Run(Message("{\"failed\":true}"), Props(new { server.Url, Method = "POST" }));
+                IErrorNotificationTask notification = new CoreTasks.ErrorNotification.RESTConnector();
+                notification.Run(Message("{\"failed\":true}"), Props(new { server.Url, Method = "POST" }));
+                notification.Run(Message("{\"failed\":true}"), Props(new { server.Url, Method = "POST", Body = "{\"alert\":1}" }));
+                notification.Run(Message("{\"failed\":true}"), Props(new { server.Url, Method = "GET" }));
 
-                Assert.Equal(new[] { "POST k1 {\"q\":1}", "PUT k1 {\"q\":2}", "GET k1 ", "GET  ", "POST  {\"failed\":true}" }, server.Requests.ToArray());
+                Assert.Equal(new[] { "POST k1 {\"q\":1}", "PUT k1 {\"q\":2}", "GET k1 ", "GET  ", "POST  {\"failed\":true}", "POST  {\"alert\":1}", "GET  " }, server.Requests.ToArray());
             }
 
             string noUrl = Props(new { Method = "GET" });

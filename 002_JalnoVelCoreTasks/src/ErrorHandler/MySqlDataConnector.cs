@@ -103,9 +103,9 @@ namespace JalnoVel.Core.Tasks.ErrorHandler
                 JToken jObject = JToken.Parse(ret.MessageBodyJson);
 
                 // The results go after the last child of the parsed body, so the body must be a
-                // non-empty JSON object; a property with the same name as the task identifier
-                // makes the add throw.
-                jObject.Children().LastOrDefault().AddAfterSelf(new JProperty(input.TaskIdentifier, records == null ? JValue.CreateNull() : JToken.FromObject(records)));
+                // JSON object; a property with the same name as the task identifier makes the add
+                // throw.
+                ((JContainer)jObject).Add(new JProperty(input.TaskIdentifier, records == null ? JValue.CreateNull() : JToken.FromObject(records)));
 
                 ret.MessageBodyJson = JsonConvert.SerializeObject(jObject);
 

@@ -86,13 +86,12 @@ namespace JalnoVel.Core.Tasks.ErrorHandler
                 JToken jOut = JToken.FromObject(result);
                 if (jOut != null)
                 {
-                    // Requires the body to be a non-empty JSON object; a duplicate property name
-                    // throws.
-                    jObject.Children().LastOrDefault().AddAfterSelf(new JProperty(input.TaskIdentifier, jOut));
+                    // Requires the body to be a JSON object; a duplicate property name throws.
+                    ((JContainer)jObject).Add(new JProperty(input.TaskIdentifier, jOut));
                 }
                 else
                 {
-                    jObject.Children().LastOrDefault().AddAfterSelf(new JProperty(input.TaskIdentifier, result));
+                    ((JContainer)jObject).Add(new JProperty(input.TaskIdentifier, result));
                 }
                 ret.MessageBodyJson = JsonConvert.SerializeObject(jObject);
 

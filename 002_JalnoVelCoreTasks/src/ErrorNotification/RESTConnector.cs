@@ -40,11 +40,10 @@ namespace JalnoVel.Core.Tasks.ErrorNotification
                         request.Headers.Add(header.Key, header.Value);
                     }
                 }
-                // The configured Body is written only for POST or PUT.
+                // The configured Body is written only for POST or PUT, in any case.
                 if (taskProperties.Body != null)
                 {
-                    // POST is compared case-insensitively, PUT only in upper case.
-                    if (taskProperties.Method.ToUpper() == "POST" || taskProperties.Method == "PUT")
+                    if (taskProperties.Method.ToUpper() == "POST" || taskProperties.Method.ToUpper() == "PUT")
                     {
                         using (StreamWriter streamWriter = new StreamWriter(request.GetRequestStream()))
                         {
@@ -55,13 +54,18 @@ namespace JalnoVel.Core.Tasks.ErrorNotification
                         }
                     }
                 }
-                // The message body is always written to the request stream, whatever the method.
-                using (StreamWriter streamWriter = new StreamWriter(request.GetRequestStream()))
+                // Otherwise the message body is written, for any method but GET and HEAD, which
+                // carry no body.
+                if ((taskProperties.Body == null || (taskProperties.Method.ToUpper() != "POST" && taskProperties.Method.ToUpper() != "PUT"))
+                    && taskProperties.Method.ToUpper() != "GET" && taskProperties.Method.ToUpper() != "HEAD")
                 {
-                    string json = input.MessageBodyJson;
-                    streamWriter.Write(json);
-                    streamWriter.Flush();
-                    streamWriter.Close();
+                    using (StreamWriter streamWriter = new StreamWriter(request.GetRequestStream()))
+                    {
+                        string json = input.MessageBodyJson;
+                        streamWriter.Write(json);
+                        streamWriter.Flush();
+                        streamWriter.Close();
+                    }
                 }
                 // GetResponse throws WebException for error status codes.
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();

@@ -43,8 +43,7 @@ namespace JalnoVel.Core.Tasks.Outgoing
 
                 if (taskConfig.Body != null)
                 {
-                    // "put" in lower case sends no body even when Body is set.
-                    if (taskConfig.Method.ToUpper() == "POST" || taskConfig.Method == "PUT")
+                    if (taskConfig.Method.ToUpper() == "POST" || taskConfig.Method.ToUpper() == "PUT")
                     {
                         using (var streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
                         {

@@ -84,9 +84,8 @@ namespace JalnoVel.Core.Tasks.Publisher
                     result.Add(record);
                 }
 
-                // With no rows, result stays null and JToken.FromObject throws, so an empty result
-                // set is reported as a failure.
-                taskMessage.MessageBodyJson = JsonConvert.SerializeObject(new JObject(new JProperty("Records", JToken.FromObject(result))));
+                // With no rows, Records is an empty array.
+                taskMessage.MessageBodyJson = JsonConvert.SerializeObject(new JObject(new JProperty("Records", JToken.FromObject(result ?? new List<Record>()))));
                 taskMessage.Status = TaskStatus.Success;
             }
             catch (Exception ex)

@@ -45,8 +45,7 @@ namespace JalnoVel.Core.Tasks.Publisher
 
                 if (taskConfig.Body != null)
                 {
-                    // POST is compared case-insensitively, PUT only in upper case.
-                    if(taskConfig.Method.ToUpper() == "POST" || taskConfig.Method == "PUT")
+                    if(taskConfig.Method.ToUpper() == "POST" || taskConfig.Method.ToUpper() == "PUT")
                     {
                         using (var streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
                         {

@@ -44,8 +44,7 @@ namespace JalnoVel.Core.Tasks.Subscriber
 
                 if (taskConfig.Body != null)
                 {
-                    // Only the POST check ignores case; "put" in lower case sends no body.
-                    if (taskConfig.Method.ToUpper() == "POST" || taskConfig.Method == "PUT")
+                    if (taskConfig.Method.ToUpper() == "POST" || taskConfig.Method.ToUpper() == "PUT")
                     {
                         // The body must be written before GetResponse, which sends the request.
                         using (var streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))

@@ -88,13 +88,12 @@ namespace JalnoVel.Core.Tasks.Workflow
                     records.Add(record);
 
                 }
-                // The body must be a non-empty JSON object; with no children LastOrDefault is null
-                // and the task fails.
+                // The body must be a JSON object.
                 JToken jToken = JToken.Parse(output.MessageBodyJson);
                 
                 // Example: body {"a":1}, identifier "q1" and one row with id 5 gives
                 // {"a":1,"q1":[{"Fields":{"id":5}}]}.
-                jToken.Children().LastOrDefault().AddAfterSelf(new JProperty(input.TaskIdentifier, records == null ? JValue.CreateNull() : JToken.FromObject(records)));
+                ((JContainer)jToken).Add(new JProperty(input.TaskIdentifier, records == null ? JValue.CreateNull() : JToken.FromObject(records)));
 
                 output.MessageBodyJson = JsonConvert.SerializeObject(jToken);
                 

@@ -93,9 +93,8 @@ namespace JalnoVel.Core.Tasks.Workflow
                     // own copy rather than sharing one tree.
                     JToken jToken = JToken.Parse(input.MessageBodyJson);
 
-                    // The row is inserted after the last child, so the body must be a non-empty
-                    // JSON object; an empty object gives null here and fails the task.
-                    jToken.Children().LastOrDefault().AddAfterSelf(new JProperty(input.TaskIdentifier, JToken.FromObject(record)));
+                    // The row is added after the last child, so the body must be a JSON object.
+                    ((JContainer)jToken).Add(new JProperty(input.TaskIdentifier, JToken.FromObject(record)));
 
                     response.MessageBodyJson.Add(JsonConvert.SerializeObject(jToken));
 
