@@ -16,6 +16,7 @@ namespace JalnoVel.Listener
         #region Properitires
 
         private Thread workerThread;
+        volatile bool stopping;
         string _connectionString;
         string _applicationDomain;
         #endregion
@@ -32,6 +33,7 @@ namespace JalnoVel.Listener
                 // than two start arguments throw here and the service stops itself.
                 _connectionString = args[0];
                 _applicationDomain = args[1];
+                stopping = false;
                 workerThread = new Thread(DoWork);
                 // Background so the thread never keeps the process alive after the service stops.
                 workerThread.IsBackground = true;
@@ -48,20 +50,29 @@ namespace JalnoVel.Listener
 
         protected override void OnStop()
         {
+            // The worker publishes what this poll has read, then ends.
+            stopping = true;
             if (workerThread != null)
-                workerThread.Abort();
+                workerThread.Join();
         }
 
         private void DoWork()
         {           
-            // Runs until OnStop aborts the thread; the one-second sleep comes before each poll, so
-            // the first poll happens a second after start.
-            while (true)
+            // Runs until OnStop; the one-second sleep comes before each poll, so the first poll
+            // happens a second after start.
+            while (!stopping)
             {
                 Thread.Sleep(1000);
-                // An exception from the query is not caught inside this loop, so a database error
-                // ends the worker thread.
-                var activeListeners = GetActiveListeners();
+                // A database error is logged and the next poll tries again.
+                List<MessageType> activeListeners = null;
+                try
+                {
+                    activeListeners = GetActiveListeners();
+                }
+                catch (Exception ex)
+                {
+                    EventLog.WriteEntry("JalnoVel.ListenerService", ex.Message, EventLogEntryType.Error);
+                }
                 // Null means the procedure returned no rows, not an empty list.
                 if (activeListeners != null)
                 {
@@ -211,15 +222,15 @@ namespace JalnoVel.Listener
             }
         }
         /// <summary>
-        /// Builds JSON by hand with no escaping: {"a":"1","b":"2"}. Quotes or backslashes in keys
-        /// or values pass through as they are.
+        /// Builds JSON by hand, each key and value as an escaped JSON string: {"a":"1","b":"2"}. A
+        /// null value becomes "".
         /// </summary>
         private string SerializeCustomProperties(Dictionary<string, string> customProperties)
         {
             string result = "{";
             foreach (KeyValuePair<string, string> onePro in customProperties)
             {
-                result += "\"" + onePro.Key + "\":\"" + onePro.Value + "\",";
+                result += JsonConvert.ToString(onePro.Key) + ":" + JsonConvert.ToString(onePro.Value ?? "") + ",";
             }
             //Remove last ","
             result = result.Substring(0, result.Length - 1);

@@ -32,6 +32,7 @@ namespace JalnoVel.Workflow
         public string _applicationDomain;
         private Thread workerThread;
         private Thread pollWorkerThread;
+        private volatile bool stopping;
         private IContainer components;
         /// <summary>
         /// Contructor for Workflow.
@@ -54,6 +55,7 @@ namespace JalnoVel.Workflow
             // The two loops run on separate background threads. DoWork advances queued workflows,
             // and DoMoreWork resumes waiting ones. Being background threads, they do not keep the
             // process alive once the service host ends.
+            stopping = false;
             workerThread = new Thread(DoWork);
             workerThread.IsBackground = true;
             workerThread.Start();
@@ -67,21 +69,30 @@ namespace JalnoVel.Workflow
         /// </summary>
         protected override void OnStop()
         {
-            // Abort raises ThreadAbortException wherever each loop is, which can be in the middle
-            // of a plugin run or a database call.
-            workerThread.Abort();
-            pollWorkerThread.Abort();
+            // Each loop finishes the workflows it has already pulled, then ends.
+            stopping = true;
+            workerThread.Join();
+            pollWorkerThread.Join();
         }
         /// <summary>
         /// Thread method to poll the API and check if any waiting tasks that can be resumed.
         /// </summary>
         public void DoMoreWork()
         {
-            while (true)
+            while (!stopping)
             {
                 // One-second pause per cycle, so an empty queue is polled roughly once a second.
                 Thread.Sleep(1000);
-                List<Workflow> waitingWorkflows = GetWaitingTasks();
+                // A database error is logged and the next cycle tries again.
+                List<Workflow> waitingWorkflows = null;
+                try
+                {
+                    waitingWorkflows = GetWaitingTasks();
+                }
+                catch (Exception Ex)
+                {
+                    EventLog.WriteEntry("JalnoVel.WorkflowService", Ex.Message, EventLogEntryType.Error);
+                }
                 // GetWaitingTasks returns null rather than an empty list when no rows come back.
                 if (waitingWorkflows != null)
                 {
@@ -172,12 +183,21 @@ namespace JalnoVel.Workflow
         /// </summary>
         public void DoWork()
         {
-            while (true)
+            while (!stopping)
             {
                 Thread.Sleep(1000);
                 // GetPulledTasks only returns rows that ConfirmPull has claimed, and it returns
-                // null when there are none.
-                List<Workflow> pulledTasks = GetPulledTasks();
+                // null when there are none. A database error is logged and the next cycle tries
+                // again.
+                List<Workflow> pulledTasks = null;
+                try
+                {
+                    pulledTasks = GetPulledTasks();
+                }
+                catch (Exception Ex)
+                {
+                    EventLog.WriteEntry("JalnoVel.WorkflowService", Ex.Message, EventLogEntryType.Error);
+                }
                 if (pulledTasks != null)
                 {
                     foreach (Workflow pulledTask in pulledTasks)
@@ -209,11 +229,15 @@ namespace JalnoVel.Workflow
                                     continue;
                                 }
                                 // With several next steps, each is run in turn against the same
-                                // pulledTask object. Changes made by one step (StepID,
-                                // MessageBody, CustomProperties) are therefore seen by the
-                                // condition check and input of the steps after it.
+                                // pulledTask object, reset to the pulled step, body and SplitID, so
+                                // no step sees what an earlier sibling made.
+                                string pulledStepID = pulledTask.StepID, pulledSplitID = pulledTask.SplitID;
+                                JObject pulledBody = pulledTask.MessageBody;
                                 foreach (BLTask blTask in nextBLTask)
                                 {
+                                    pulledTask.StepID = pulledStepID;
+                                    pulledTask.SplitID = pulledSplitID;
+                                    pulledTask.MessageBody = pulledBody;
                                     // A step with no RunCondition always runs. A step whose
                                     // condition fails is skipped without publishing anything.
                                     if (MessagePassesCoditions(pulledTask, blTask))
@@ -327,11 +351,6 @@ namespace JalnoVel.Workflow
                                             try
                                             {
                                                 workflowTask.Run(taskMessage, taskPropsJson);
-                                                // Here, unlike the other branches, StepID is set
-                                                // before LastExecutedTask is written.
-                                                // LastExecutedTask therefore ends up equal to this
-                                                // step's identifier, not the previous one.
-                                                pulledTask.StepID = blTask.Identifier;
                                                 if (pulledTask.CustomProperties == null)
                                                 {
                                                     pulledTask.CustomProperties = new JObject();
@@ -348,6 +367,7 @@ namespace JalnoVel.Workflow
                                                 {
                                                     pulledTask.CustomProperties.Remove("Error");
                                                 }
+                                                pulledTask.StepID = blTask.Identifier;
                                                 // Outgoing steps are published with the orphan flag
                                                 // set, which is the only success publish in this
                                                 // loop that does so.
@@ -434,11 +454,10 @@ namespace JalnoVel.Workflow
                                             }
                                             else
                                             {
-                                                // Only status, error message and identifier are
-                                                // copied. OnFailure is not copied here, so the
-                                                // failure-handler branch below is not taken for
-                                                // splitter errors.
-                                                throw new TaskException(new JalnoVel.Core.TaskMessage() { Status = TaskStatus.Failure, ErrorMessage = taskOutput.ErrorMessage, TaskIdentifier = taskOutput.TaskIdentifier });
+                                                // The step's own message carries the splitter's
+                                                // error, with this step's identifier and OnFailure.
+                                                taskMessage.ErrorMessage = taskOutput.ErrorMessage;
+                                                throw new TaskException(taskMessage);
                                             }
                                         }
                                     }
@@ -566,6 +585,25 @@ namespace JalnoVel.Workflow
                                 PublishStep(pulledTask, false, false, retryStatus, pulledTask.Retries, Ex.ErrorTask.TaskIdentifier);
                             }
                             EventLog.WriteEntry("JalnoVel.WorkflowService", Ex.Message, EventLogEntryType.Error);
+                        }
+                        catch (Exception Ex)
+                        {
+                            // Any other error orphans the workflow at its pulled step, with the
+                            // error, so that it can be restarted; the next workflows go on.
+                            EventLog.WriteEntry("JalnoVel.WorkflowService", Ex.Message, EventLogEntryType.Error);
+                            try
+                            {
+                                if (pulledTask.CustomProperties == null)
+                                {
+                                    pulledTask.CustomProperties = new JObject();
+                                }
+                                pulledTask.CustomProperties["Error"] = Ex.Message;
+                                PublishStep(pulledTask, false, false, true, pulledTask.Retries, pulledTask.StepID);
+                            }
+                            catch (Exception Ex2)
+                            {
+                                EventLog.WriteEntry("JalnoVel.WorkflowService", Ex2.Message, EventLogEntryType.Error);
+                            }
                         }
 
                     }
@@ -941,27 +979,36 @@ namespace JalnoVel.Workflow
                 while (DR.Read())
                 {
                     if (retval == null) { retval = new List<Workflow>(); }
-                    Workflow workflow = new Workflow();
-                    workflow.WorkflowID = DR.GetString("idWorkflow");
-                    workflow.UniqueID = DR.GetString("UniqueID");
-                    workflow.WorkflowTypeID = DR.GetInt32("idWorkflowType");
-                    // The IsDBNull ordinals assume the procedure's column order: 3
-                    // CustomProperties, 5 StepID, 7 Body, 8 Retries, 9 BusinessLogic. Reordering
-                    // the result set breaks these checks.
-                    workflow.CustomProperties = DR.IsDBNull(3) ? null : JObject.Parse(DR.GetString("CustomProperties"));
-                    workflow.StepID = DR.IsDBNull(5) ? null : DR.GetString("StepID");
-                    workflow.Success = DR.GetBoolean("Success");
-                    workflow.MessageBody = DR.IsDBNull(7) ? null : JObject.Parse(DR.GetString("Body"));
-                    workflow.BusinessLogic = DR.IsDBNull(9) ? null : JObject.Parse(DR.GetString("BusinessLogic"));
-                    workflow.WorkflowTypeName = DR.GetString("WorkflowTypeName");
-                    workflow.Retries = DR.IsDBNull(8) ? 0 : DR.GetInt32("Retries");
-                    // SplitID is read without a null check, so the procedure has to return a
-                    // non-null value.
-                    workflow.SplitID = DR.GetString("SplitID");
-                    // ConfirmPull runs on its own connection while this reader is still open.
-                    if (ConfirmPull(workflow))
+                    // A row that cannot be read or confirmed is logged and left queued; the rows
+                    // confirmed before it are still returned.
+                    try
                     {
-                        retval.Add(workflow);
+                        Workflow workflow = new Workflow();
+                        workflow.WorkflowID = DR.GetString("idWorkflow");
+                        workflow.UniqueID = DR.GetString("UniqueID");
+                        workflow.WorkflowTypeID = DR.GetInt32("idWorkflowType");
+                        // The IsDBNull ordinals assume the procedure's column order: 3
+                        // CustomProperties, 5 StepID, 7 Body, 8 Retries, 9 BusinessLogic. Reordering
+                        // the result set breaks these checks.
+                        workflow.CustomProperties = DR.IsDBNull(3) ? null : JObject.Parse(DR.GetString("CustomProperties"));
+                        workflow.StepID = DR.IsDBNull(5) ? null : DR.GetString("StepID");
+                        workflow.Success = DR.GetBoolean("Success");
+                        workflow.MessageBody = DR.IsDBNull(7) ? null : JObject.Parse(DR.GetString("Body"));
+                        workflow.BusinessLogic = DR.IsDBNull(9) ? null : JObject.Parse(DR.GetString("BusinessLogic"));
+                        workflow.WorkflowTypeName = DR.GetString("WorkflowTypeName");
+                        workflow.Retries = DR.IsDBNull(8) ? 0 : DR.GetInt32("Retries");
+                        // SplitID is read without a null check, so the procedure has to return a
+                        // non-null value.
+                        workflow.SplitID = DR.GetString("SplitID");
+                        // ConfirmPull runs on its own connection while this reader is still open.
+                        if (ConfirmPull(workflow))
+                        {
+                            retval.Add(workflow);
+                        }
+                    }
+                    catch (Exception Ex)
+                    {
+                        EventLog.WriteEntry("JalnoVel.WorkflowService", Ex.Message, EventLogEntryType.Error);
                     }
                 }
             }

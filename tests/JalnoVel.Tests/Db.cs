@@ -112,6 +112,20 @@ namespace JalnoVelTests
             return folder;
         }
 
+        /// <summary>Renames a table away while the action runs: a database error that passes.</summary>
+        public static void Outage(string table, Action during)
+        {
+            Scalar("RENAME TABLE `" + table + "` TO `" + table + "_away`");
+            try
+            {
+                during();
+            }
+            finally
+            {
+                Scalar("RENAME TABLE `" + table + "_away` TO `" + table + "`");
+            }
+        }
+
         public static readonly string CoreTasks = typeof(JalnoVel.Core.Tasks.Workflow.Passthrough).Assembly.GetName().Name;
         public static readonly string CoreVersion = typeof(JalnoVel.Core.Tasks.Workflow.Passthrough).Assembly.GetName().Version.ToString();
 

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using JalnoVel.Core;
 using JalnoVel.Listener;
 using JalnoVel.Subscriber;
 using MySql.Data.MySqlClient;
@@ -30,6 +32,10 @@ namespace JalnoVelTests
             Assert.Equal(bus.Publisher, (string)messages[1].CustomProperties["PublisherIdentity"]);
             Assert.Equal(bus.TypeID, messages[0].MessageTypeID);
             Assert.Null(bus.Client.GetSubscribedMessages(bus.Domain, bus.Type, bus.Subscribers[0], "secret"));
+            properties["PublisherIdentity"] = "someone else";
+            bus.Client.PublishMessage(bus.Domain, bus.Type, bus.Publisher, "secret", "{\"n\":3}", properties);
+            var renamed = bus.Client.GetSubscribedMessages(bus.Domain, bus.Type, bus.Subscribers[0], "secret").Single();
+            Assert.Equal(bus.Publisher, (string)renamed.CustomProperties["PublisherIdentity"]);
             Assert.Throws<MySqlException>(() => bus.Client.GetSubscribedMessages(bus.Domain, bus.Type, bus.Subscribers[0], "wrong"));
         }
 
@@ -66,8 +72,11 @@ namespace JalnoVelTests
             Assert.Throws<System.FormatException>(() => bus.Client.GetSubscribedMessages(bus.Domain, bus.Type, bus.Subscribers[0], "secret"));
         }
 
-        /// <summary>Runs the Listener service with the task as its listener until it has published; returns what a subscriber takes.</summary>
-        private static IList<JalnoVel.Message> Listen(Scenario bus, int task)
+        /// <summary>
+        /// Runs the Listener service with the task as its listener until it has published, through
+        /// an outage of the named table first if one is given; returns what a subscriber takes.
+        /// </summary>
+        private static IList<JalnoVel.Message> Listen(Scenario bus, int task, string outage = null)
         {
             Db.Source.CreateListener(task, bus.TypeID, Db.ConnectionString);
             Db.Source.CreatePublication(task, bus.TypeID, 0, Db.ConnectionString);
@@ -75,6 +84,10 @@ namespace JalnoVelTests
             Db.Start(service, Db.ConnectionString, bus.Domain);
             try
             {
+                if (outage != null)
+                {
+                    Db.Outage(outage, () => Thread.Sleep(2500));
+                }
                 Assert.True(Db.WaitFor(1, "SELECT COUNT(*) FROM message WHERE idMessageType = @p0", bus.TypeID) >= 1);
             }
             finally
@@ -106,6 +119,15 @@ namespace JalnoVelTests
         }
 
         [Fact]
+        public void AListenerOutlivesADatabaseErrorAndPublishesCustomPropertiesIntact()
+        {
+            var bus = Scenario.Messaging(subscribers: 1);
+            Db.Source.CreateTask("JalnoVel.Tests", typeof(SourcePublisher).FullName, "1.0.0.0", null, Db.ConnectionString);
+            var message = Listen(bus, Db.LastId("task"), outage: "listener").First();
+            Assert.Equal(@"C:\in\orders.json", (string)message.CustomProperties["Source"]);
+        }
+
+        [Fact]
         public void SubscriberServiceRunsTaskSubscriptionsAndOrphansFailures()
         {
             var bus = Scenario.Messaging(subscribers: 0);
@@ -133,5 +155,59 @@ namespace JalnoVelTests
             Assert.Equal(0, Db.Count("SELECT COUNT(*) FROM message WHERE idMessageType = @p0", bus.TypeID));
             Assert.Equal(2, Db.Count("SELECT COUNT(*) FROM history WHERE idMessageType = @p0 AND JSON_VALUE(Event, '$.Event') = 'Pulled'", bus.TypeID));
         }
+
+        [Fact]
+        public void ASubscriberOutlivesADatabaseErrorAndARowItCannotCheck()
+        {
+            var bus = Scenario.Messaging(subscribers: 0);
+            string all = Path.Combine(Db.TempFolder(), "all.json"), over = Path.Combine(Db.TempFolder(), "over.json");
+            Db.Source.CreateSubscription(Db.Task("Subscriber.JsonWriter", new JObject { ["FileName"] = all }.ToString()), bus.TypeID, 0, null, Db.ConnectionString);
+            var condition = "{\"Evaluator\":\"#valueof($.Body.amount)\",\"Evaluated\":\"1\",\"Operator\":\"mathgreaterthan\"}";
+            Db.Source.CreateSubscription(Db.Task("Subscriber.JsonWriter", new JObject { ["FileName"] = over }.ToString()), bus.TypeID, 0, condition, Db.ConnectionString);
+            bus.Client.PublishMessage(bus.Domain, bus.Type, bus.Publisher, "secret", "{\"amount\":\"many\"}", null);
+
+            var service = new SubscriberService();
+            Db.Start(service, Db.ConnectionString, bus.Domain);
+            try
+            {
+                Db.Outage("message", () => Thread.Sleep(2500));
+                Assert.True(Db.Until(() => File.Exists(all)));
+                bus.Client.PublishMessage(bus.Domain, bus.Type, bus.Publisher, "secret", "{\"amount\":5}", null);
+                Assert.True(Db.Until(() => File.Exists(over)));
+            }
+            finally
+            {
+                Db.Stop(service);
+            }
+            Assert.Equal("{\"amount\":5}", File.ReadAllText(over));
+            // The message that the condition cannot check stays queued for its subscription.
+            Assert.Equal(1, Db.Count("SELECT COUNT(*) FROM message WHERE idMessageType = @p0", bus.TypeID));
+        }
+
+        [Fact]
+        public void StoppingTheSubscriberLetsARunningTaskFinish()
+        {
+            var bus = Scenario.Messaging(subscribers: 0);
+            int slow = Db.Task("Subscriber.MySqlDataWriter", new JObject { ["ConnectionString"] = Db.ConnectionString, ["CommandText"] = "DO SLEEP(2)" }.ToString());
+            Db.Source.CreateSubscription(slow, bus.TypeID, 0, null, Db.ConnectionString);
+            bus.Client.PublishMessage(bus.Domain, bus.Type, bus.Publisher, "secret", "{\"n\":1}", null);
+
+            var service = new SubscriberService();
+            Db.Start(service, Db.ConnectionString, bus.Domain);
+            Assert.True(Db.Until(() => Db.Count("SELECT COUNT(*) FROM information_schema.PROCESSLIST WHERE INFO = 'DO SLEEP(2)'") == 1));
+            Db.Stop(service);
+            // An interrupted task would be recorded as failed once its call returned.
+            Thread.Sleep(3000);
+            Assert.Equal(0, Db.Count("SELECT COUNT(*) FROM orphan WHERE idTask = @p0", slow));
+        }
+    }
+
+    /// <summary>The user's publisher task for the listener test: a message with the path it came from.</summary>
+    public class SourcePublisher : IPublisherTask
+    {
+        public List<TaskMessage> Run(string taskPropertiesJson) => new List<TaskMessage>
+        {
+            new TaskMessage { Status = TaskStatus.Success, MessageBodyJson = "{\"n\":1}", MessageCustomProperties = new Dictionary<string, string> { { "Source", @"C:\in\orders.json" } } },
+        };
     }
 }

@@ -30,13 +30,20 @@ namespace JalnoVelTests
 
         private static BusinessLogic Logic(Step start, params Step[] tasks) => new BusinessLogic { Start = start, Tasks = tasks.ToList() };
 
-        /// <summary>Runs the Workflow service for the scenario's domain until the check holds.</summary>
-        private static void Run(Scenario flow, Func<bool> done)
+        /// <summary>
+        /// Runs the Workflow service for the scenario's domain until the check holds, through an
+        /// outage of the named table first if one is given.
+        /// </summary>
+        private static void Run(Scenario flow, Func<bool> done, string outage = null)
         {
             var service = new WorkflowService();
             Db.Start(service, Db.ConnectionString, flow.Domain);
             try
             {
+                if (outage != null)
+                {
+                    Db.Outage(outage, () => Thread.Sleep(2500));
+                }
                 Assert.True(Db.Until(done));
             }
             finally
@@ -85,6 +92,11 @@ namespace JalnoVelTests
                 var response = flow.Client.RunWorkflow(flow.Domain, flow.Type, flow.Publisher, "secret", "{\"q\":1}", null, "B");
                 Assert.Equal("ok", (string)JObject.Parse(response.Body)["B"][0]["Fields"]["answer"]);
                 Assert.Equal(flow.Publisher, (string)JObject.Parse(response.CustomProperties)["PublisherIdentity"]);
+                var runner = ((IWorkflowTask)new JalnoVel.Core.Tasks.Workflow.SyncWorkflowRunner()).Run(new TaskMessage { MessageBodyJson = "{\"q\":2}" }, JObject.FromObject(new
+                {
+                    Db.ConnectionString, ApplicationDomainName = flow.Domain, WorkflowTypeName = flow.Type, PublisherIdentity = flow.Publisher, PublisherSecret = "secret", StepIdentifier = "B",
+                }).ToString());
+                Assert.Equal(TaskStatus.Success, runner.Status);
             }
             finally
             {
@@ -101,11 +113,17 @@ namespace JalnoVelTests
             routed.Tasks[1].RunCondition = condition("c");
             var split = Logic(Task("S", Db.Task("Workflow.MySqlDataRowReader", null), new { ConnectionString = Db.ConnectionString, CommandText = "SELECT 1 AS n UNION SELECT 2" }, "D"),
                 Task("D", passthrough));
-            var flow = Scenario.Workflow(routed, split);
+            var fork = Logic(Task("A", passthrough, null, "B", "C"), Task("B", Db.Task("Workflow.MySqlDataConnector", null), new { Db.ConnectionString, CommandText = "SELECT 1 AS one" }),
+                Task("C", passthrough));
+            var flow = Scenario.Workflow(routed, split, fork);
             flow.Client.PublishWorkflow(flow.Domain, flow.Types[0], flow.Publisher, "secret", "{\"kind\":\"c\"}", null);
             flow.Client.PublishWorkflow(flow.Domain, flow.Types[1], flow.Publisher, "secret", "{\"kind\":\"s\"}", null);
+            flow.Client.PublishWorkflow(flow.Domain, flow.Types[2], flow.Publisher, "secret", "{\"kind\":\"f\"}", null);
 
-            Run(flow, () => Completed(flow.Types[0], "C") && Completed(flow.Types[1], "D", 2));
+            Run(flow, () => Completed(flow.Types[0], "C") && Completed(flow.Types[1], "D", 2) && Completed(flow.Types[2], "C"));
+            // Both next steps of A start from A's output, each after A.
+            string forked = Db.Rows("SELECT CONCAT(Body, ' after ', JSON_VALUE(CustomProperties, '$.LastExecutedTask')) FROM history WHERE idWorkflowType = @p0 AND JSON_VALUE(Event, '$.StepID') = 'C'", flow.TypeID + 2).Single();
+            Assert.Equal("{\"kind\":\"f\"} after A", forked);
             Assert.DoesNotContain(Events(flow.Types[0]), e => (string)e["StepID"] == "B");
             var branches = Db.Rows("SELECT CONCAT(h.SplitID, ':', JSON_VALUE(h.Body, '$.S.Fields.n')) FROM history h WHERE h.idWorkflowType = @p0 AND JSON_VALUE(h.Event, '$.StepID') = 'D'", flow.TypeID + 1);
             Assert.Equal(new[] { "1.1:1", "1.2:2" }, branches.OrderBy(b => b).ToArray());
@@ -119,7 +137,10 @@ namespace JalnoVelTests
             string notice = Path.Combine(Db.TempFolder(), "notice.json");
             Db.Source.CreateTransformer("{\"#\":[\"#copy($)\"],\"handled\":true}", Db.ConnectionString);
             var transformer = Task("H", Db.Task("ErrorHandler.JsonTransformer", null), new { TransformerID = Db.LastId("transformer") });
-            var splitter = Logic(Task("S", Db.Task("Workflow.MySqlDataRowReader", null), new { ConnectionString = Db.ConnectionString, CommandText = "SELECT * FROM missing" }, "D"), Task("D", passthrough));
+            string splitNotice = Path.Combine(Db.TempFolder(), "split.json");
+            var splitter = Logic(Task("S", Db.Task("Workflow.MySqlDataRowReader", null), new { ConnectionString = Db.ConnectionString, CommandText = "SELECT * FROM missing" }, "D"), Task("D", passthrough),
+                Task("N", Db.Task("ErrorNotification.JsonWriter", null), new { FileName = splitNotice }));
+            splitter.OnFailure = "N";
             var retried = Logic(Task("A", passthrough, null, "B"), Task("B", failing));
             retried.Tasks[0].TaskRetries = 2;
             var handled = Logic(Task("A", passthrough, null, "B"), Task("B", failing, null, "C"), Task("C", passthrough), transformer);
@@ -128,16 +149,21 @@ namespace JalnoVelTests
             notified.OnFailure = "N";
             var handledLast = Logic(Task("A", passthrough, null, "B"), Task("B", failing), transformer);
             handledLast.Tasks[0].OnFailure = "H";
-            var flow = Scenario.Workflow(splitter, retried, handled, notified, handledLast);
+            var unregistered = Logic(Task("A", passthrough, null, "B"), Task("B", -1));
+            var flow = Scenario.Workflow(splitter, retried, handled, notified, handledLast, unregistered);
             foreach (string type in flow.Types)
             {
                 flow.Client.PublishWorkflow(flow.Domain, type, flow.Publisher, "secret", "{\"n\":1}", null);
             }
 
-            Run(flow, () => Db.Count("SELECT COUNT(*) FROM workflow WHERE Orphan = 1 AND idWorkflowType IN (@p0, @p1, @p2)", flow.TypeID, flow.TypeID + 1, flow.TypeID + 3) == 3
-                && Completed(flow.Types[2], "H") && Completed(flow.Types[2], "C") && Completed(flow.Types[4], "H"));
+            Run(flow, () => Db.Count("SELECT COUNT(*) FROM workflow WHERE Orphan = 1 AND idWorkflowType IN (@p0, @p1, @p2, @p3)", flow.TypeID, flow.TypeID + 1, flow.TypeID + 3, flow.TypeID + 5) == 4
+                && Completed(flow.Types[2], "H") && Completed(flow.Types[2], "C") && Completed(flow.Types[4], "H"), outage: "workflow");
             string Error(int typeID) => (string)JObject.Parse(Db.Rows("SELECT CustomProperties FROM workflow WHERE idWorkflowType = @p0", typeID).Single())["Error"];
             Assert.Contains("missing", Error(flow.TypeID));
+            Assert.Equal("{\"n\":1}", File.ReadAllText(splitNotice));
+            // A step whose task is not registered is kept, orphaned after A with its error.
+            Assert.Equal("A", Db.Rows("SELECT StepID FROM workflow WHERE idWorkflowType = @p0", flow.TypeID + 5).Single());
+            Assert.NotEmpty(Error(flow.TypeID + 5));
             string handledBody = Db.Rows("SELECT Body FROM history WHERE idWorkflowType = @p0 AND JSON_VALUE(Event, '$.StepID') = 'C'", flow.TypeID + 2).Single();
             Assert.True((bool)JObject.Parse(handledBody)["handled"]);
             Assert.Equal(1, (int)Events(flow.Types[4]).Last()["WorkflowCompleted"]);

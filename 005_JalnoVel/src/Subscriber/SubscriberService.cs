@@ -19,6 +19,7 @@ namespace JalnoVel.Subscriber
     public partial class SubscriberService : ServiceBase
     {
         Thread workerThread;
+        volatile bool stopping;
         public string _connectionString;
         public string _applicationDomain;
         
@@ -36,6 +37,7 @@ namespace JalnoVel.Subscriber
 
             // Polling runs on a background thread so OnStart returns promptly and the thread does
             // not keep the process alive.
+            stopping = false;
             workerThread = new Thread(new ThreadStart(this.DoWork));
             workerThread.IsBackground = true;
             workerThread.Start();
@@ -43,24 +45,32 @@ namespace JalnoVel.Subscriber
 
         protected override void OnStop()
         {
-            // Aborting may interrupt a task mid-run or a database call; the message it was
-            // handling gets neither success nor failure recorded.
-            workerThread.Abort();
+            // The worker finishes the messages it has already pulled, then ends.
+            stopping = true;
+            workerThread.Join();
         }
 
         /// <summary>
-        /// Polls once a second forever; each message is already confirmed as pulled before its task
-        /// runs, so a failure here is reported through FailMessage rather than left queued.
+        /// Polls once a second until the service stops; each message is already confirmed as pulled
+        /// before its task runs, so a failure here is reported through FailMessage rather than left
+        /// queued.
         /// </summary>
         public void DoWork()
         {
-            while(true)
+            while(!stopping)
             {
                 Thread.Sleep(1000);
 
-                // An exception from the pull or confirm calls is not caught in this loop and ends
-                // the worker thread.
-                List<MessageType> pulledTasks = GetPulledTasks();
+                // A database error is logged and the next poll tries again.
+                List<MessageType> pulledTasks = null;
+                try
+                {
+                    pulledTasks = GetPulledTasks();
+                }
+                catch (Exception e)
+                {
+                    EventLog.WriteEntry("JalnoVel.SubscriberService", e.Message, EventLogEntryType.Error);
+                }
 
                 if (pulledTasks != null)
                 {
@@ -108,8 +118,7 @@ namespace JalnoVel.Subscriber
                                 messageType.CustomProperties = new JObject();
                             }
                             messageType.CustomProperties["Error"] = e.Message;
-                            // If FailMessage itself throws, the event log entry is skipped and the
-                            // exception escapes the loop, stopping the worker.
+                            // FailMessage logs its own errors, so the loop goes on.
                             FailMessage(messageType);
 
                             EventLog.WriteEntry("JalnoVel.SubscriberService", e.Message, EventLogEntryType.Error);
@@ -143,7 +152,7 @@ namespace JalnoVel.Subscriber
 
         /// <summary>
         /// Records a failed message with its task, body and custom properties (including the Error
-        /// entry) via a stored procedure.
+        /// entry) via a stored procedure; an error in doing so is logged.
         /// </summary>
         private void FailMessage(MessageType message)
         {
@@ -170,7 +179,7 @@ namespace JalnoVel.Subscriber
             }
             catch (Exception e)
             {
-                throw e;
+                EventLog.WriteEntry("JalnoVel.SubscriberService", e.Message, EventLogEntryType.Error);
             }
             finally
             {
@@ -209,27 +218,36 @@ namespace JalnoVel.Subscriber
                     {
                         list = new List<MessageType>();
                     }
-                    MessageType msgType = new MessageType();
-                    // Ordinal checks assume the procedure's column order: 2 idPublisher, 3 Body, 4
-                    // CustomProperties, 9 TaskProperties, 10 ConditionExpression. Reordering
-                    // columns breaks these null tests.
-                    msgType.idPublisher = reader.IsDBNull(2) ? 0 : reader.GetInt32("idPublisher");
-                    msgType.idMessageType = reader.GetInt32("idMessageType");
-                    msgType.idTask = reader.GetInt32("idTask");
-                    msgType.MessageTypeName = reader.GetString("MessageTypeName");
-                    msgType.AssemblyName = reader.GetString("AssemblyName");
-                    msgType.ClassName = reader.GetString("ClassName");
-                    msgType.AssemblyVersion = reader.GetString("AssemblyVersion");
-                    msgType.UniqueID = reader.GetString("UniqueID");
-                    msgType.idMessage = reader.GetString("idMessage");
-                    msgType.TaskProperties = reader.IsDBNull(9) ? null: JObject.Parse( reader.GetString("TaskProperties") );
-                    msgType.Body = reader.IsDBNull(3) ? null: JObject.Parse(reader.GetString("Body"));
-                    msgType.CustomProperties = reader.IsDBNull(4) ? null : JObject.Parse(reader.GetString("CustomProperties"));
-                    msgType.ConditionExpression = reader.IsDBNull(10) ? null : JObject.Parse(reader.GetString("ConditionExpression"));                    
-                    // Rows failing their condition are neither confirmed nor returned.
-                    if (ConfirmPull(msgType))
+                    // A row that cannot be read, checked or confirmed is logged and left queued; the
+                    // rows confirmed before it are still returned.
+                    try
                     {
-                        list.Add(msgType);
+                        MessageType msgType = new MessageType();
+                        // Ordinal checks assume the procedure's column order: 2 idPublisher, 3 Body, 4
+                        // CustomProperties, 9 TaskProperties, 10 ConditionExpression. Reordering
+                        // columns breaks these null tests.
+                        msgType.idPublisher = reader.IsDBNull(2) ? 0 : reader.GetInt32("idPublisher");
+                        msgType.idMessageType = reader.GetInt32("idMessageType");
+                        msgType.idTask = reader.GetInt32("idTask");
+                        msgType.MessageTypeName = reader.GetString("MessageTypeName");
+                        msgType.AssemblyName = reader.GetString("AssemblyName");
+                        msgType.ClassName = reader.GetString("ClassName");
+                        msgType.AssemblyVersion = reader.GetString("AssemblyVersion");
+                        msgType.UniqueID = reader.GetString("UniqueID");
+                        msgType.idMessage = reader.GetString("idMessage");
+                        msgType.TaskProperties = reader.IsDBNull(9) ? null: JObject.Parse( reader.GetString("TaskProperties") );
+                        msgType.Body = reader.IsDBNull(3) ? null: JObject.Parse(reader.GetString("Body"));
+                        msgType.CustomProperties = reader.IsDBNull(4) ? null : JObject.Parse(reader.GetString("CustomProperties"));
+                        msgType.ConditionExpression = reader.IsDBNull(10) ? null : JObject.Parse(reader.GetString("ConditionExpression"));                    
+                        // Rows failing their condition are neither confirmed nor returned.
+                        if (ConfirmPull(msgType))
+                        {
+                            list.Add(msgType);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        EventLog.WriteEntry("JalnoVel.SubscriberService", e.Message, EventLogEntryType.Error);
                     }
                 }                
             }
