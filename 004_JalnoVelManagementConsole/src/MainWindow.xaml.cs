@@ -299,6 +299,9 @@ namespace JalnoVel.ManagementConsole
 		private void Uninstall_Click(object sender, RoutedEventArgs e)
 		{
 			TreeViewItem item = (TreeViewItem)treeView.SelectedItem;
+			// A menu command with no node selected does nothing.
+			if (item == null)
+				return;
 			string str = item.Header.ToString();
 			// The type is matched by its full name string, so a subclass of Service would not
 			// match here.
@@ -436,6 +439,9 @@ namespace JalnoVel.ManagementConsole
 		private void treeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
 		{
 			TreeViewItem item = (TreeViewItem)((TreeView)sender).SelectedItem;
+			// Refilling the selected node's list leaves nothing selected.
+			if (item == null)
+				return;
 			string str = item.Header.ToString();
 
 			// Every selection first disables all tabs and buttons and shows Properties. Each
@@ -1244,6 +1250,9 @@ namespace JalnoVel.ManagementConsole
 		private void Remove_Click(object sender, RoutedEventArgs e)
 		{
 			TreeViewItem item = (TreeViewItem)treeView.SelectedItem;
+			// A menu command with no node selected does nothing.
+			if (item == null)
+				return;
 			string str = item.Header.ToString();
 
 			if (item.Tag != null)
@@ -1384,6 +1393,9 @@ namespace JalnoVel.ManagementConsole
 		private void SetOrphan_Click(object sender, RoutedEventArgs e)
 		{
 			TreeViewItem item = (TreeViewItem)treeView.SelectedItem;
+			// A menu command with no node selected does nothing.
+			if (item == null)
+				return;
 			string str = item.Header.ToString();
 			if (item.Tag != null && item.Tag.GetType().ToString() == "JalnoVel.ManagementConsole.DbModels.ActiveMessage")
 			{

@@ -895,10 +895,7 @@ namespace JalnoVel.ManagementConsole.DataSource
 
             DbConnection con = new MySqlConnection(connectionString);
             con.Open();
-            // The schema name jalnovel is written into the query, so it reads that schema
-            // whatever database the connection string selects. The same holds in
-            // GetWorkflowIDsFromHistory and UpdateTaskProperties.
-            DbCommand com = new MySqlCommand("SELECT DISTINCT(idMessage) FROM jalnovel.history WHERE idMessage IS NOT NULL;", (MySqlConnection)con)
+            DbCommand com = new MySqlCommand("SELECT DISTINCT(idMessage) FROM history WHERE idMessage IS NOT NULL;", (MySqlConnection)con)
             {
                 CommandType = CommandType.Text,
             };
@@ -920,7 +917,7 @@ namespace JalnoVel.ManagementConsole.DataSource
 
             DbConnection con = new MySqlConnection(connectionString);
             con.Open();
-            DbCommand com = new MySqlCommand("SELECT DISTINCT(idWorkflow) FROM jalnovel.history WHERE idWorkflow IS NOT NULL;", (MySqlConnection)con)
+            DbCommand com = new MySqlCommand("SELECT DISTINCT(idWorkflow) FROM history WHERE idWorkflow IS NOT NULL;", (MySqlConnection)con)
             {
                 CommandType = CommandType.Text,
             };
@@ -942,7 +939,7 @@ namespace JalnoVel.ManagementConsole.DataSource
             DbConnection con = new MySqlConnection(connectionString);
             // A null value is stored as an empty string here, whereas CreateTask stores NULL.
             // Readers then see "" and null respectively.
-            MySqlCommand com = new MySqlCommand("UPDATE `jalnovel`.`task` SET `TaskProperties` = @TaskProperties WHERE `idTask` = " + idTask + ";", (MySqlConnection)con);
+            MySqlCommand com = new MySqlCommand("UPDATE `task` SET `TaskProperties` = @TaskProperties WHERE `idTask` = " + idTask + ";", (MySqlConnection)con);
             com.CommandType = CommandType.Text;
             com.Parameters.AddWithValue("@TaskProperties", taskProperties ?? string.Empty);
             con.Open();
