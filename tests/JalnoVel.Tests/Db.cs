@@ -112,13 +112,13 @@ namespace JalnoVelTests
             return folder;
         }
 
-        /// <summary>Renames a table away while the action runs: a database error that passes.</summary>
-        public static void Outage(string table, Action during)
+        /// <summary>Renames a table away for 2.5 s: a database error that passes.</summary>
+        public static void Outage(string table)
         {
             Scalar("RENAME TABLE `" + table + "` TO `" + table + "_away`");
             try
             {
-                during();
+                Thread.Sleep(2500);
             }
             finally
             {

@@ -86,7 +86,7 @@ namespace JalnoVelTests
             {
                 if (outage != null)
                 {
-                    Db.Outage(outage, () => Thread.Sleep(2500));
+                    Db.Outage(outage);
                 }
                 Assert.True(Db.WaitFor(1, "SELECT COUNT(*) FROM message WHERE idMessageType = @p0", bus.TypeID) >= 1);
             }
@@ -170,7 +170,7 @@ namespace JalnoVelTests
             Db.Start(service, Db.ConnectionString, bus.Domain);
             try
             {
-                Db.Outage("message", () => Thread.Sleep(2500));
+                Db.Outage("message");
                 Assert.True(Db.Until(() => File.Exists(all)));
                 bus.Client.PublishMessage(bus.Domain, bus.Type, bus.Publisher, "secret", "{\"amount\":5}", null);
                 Assert.True(Db.Until(() => File.Exists(over)));

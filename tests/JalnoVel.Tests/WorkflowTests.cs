@@ -42,7 +42,7 @@ namespace JalnoVelTests
             {
                 if (outage != null)
                 {
-                    Db.Outage(outage, () => Thread.Sleep(2500));
+                    Db.Outage(outage);
                 }
                 Assert.True(Db.Until(done));
             }
