@@ -52,7 +52,7 @@ namespace JalnoVelTests
             var published = publisher.Run(Props(Query(label))).Single();
             Assert.Equal("{\"Records\":[{\"Fields\":{\"n\":1}},{\"Fields\":{\"n\":2}}]}", published.MessageBodyJson);
             Assert.Equal(2, JObject.Parse(publisher.Run(Props(Procedure("plugintest_get", "in_label", label))).Single().MessageBodyJson)["Records"].Count());
-            Assert.Equal("{\"Records\":[]}", publisher.Run(Props(Query("none"))).Single().MessageBodyJson);
+            Assert.Empty(publisher.Run(Props(Query("none"))));
 
             IWorkflowTask connector = new CoreTasks.Workflow.MySqlDataConnector();
             var appended = connector.Run(Message(), Props(Procedure("plugintest_get", "in_label", label)));

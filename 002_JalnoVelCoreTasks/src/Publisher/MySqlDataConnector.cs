@@ -9,7 +9,7 @@ namespace JalnoVel.Core.Tasks.Publisher
 {
     /// <summary>
     /// Runs a query or stored procedure and returns all rows as one JSON object whose Records
-    /// property holds the array of records.
+    /// property holds the array of records; no rows give no message.
     /// </summary>
     public class MySqlDataConnector : IPublisherTask
     {
@@ -84,8 +84,12 @@ namespace JalnoVel.Core.Tasks.Publisher
                     result.Add(record);
                 }
 
-                // With no rows, Records is an empty array.
-                taskMessage.MessageBodyJson = JsonConvert.SerializeObject(new JObject(new JProperty("Records", JToken.FromObject(result ?? new List<Record>()))));
+                // With no rows there is nothing to publish: the list comes back empty.
+                if (result == null)
+                {
+                    return output;
+                }
+                taskMessage.MessageBodyJson = JsonConvert.SerializeObject(new JObject(new JProperty("Records", JToken.FromObject(result))));
                 taskMessage.Status = TaskStatus.Success;
             }
             catch (Exception ex)
