@@ -93,7 +93,7 @@ namespace JalnoVel
             return subscribedMessages;
         }
 
-        private bool MessagePassesCoditions(Message message)
+        private bool MessagePassesConditions(Message message)
         {
             bool pass = false;
             if (message.ConditionExpression == null)
@@ -185,7 +185,7 @@ namespace JalnoVel
             {
                 // A message that fails its conditions is not confirmed. What the server does with
                 // it afterwards depends on the stored procedure.
-                if (MessagePassesCoditions(message))
+                if (MessagePassesConditions(message))
                 {
                     connection = new MySqlConnection(_connectionString);
                     MySqlCommand command = new MySqlCommand("Orchestration_ConfirmPullMessage", connection);
