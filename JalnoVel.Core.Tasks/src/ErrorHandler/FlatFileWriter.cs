@@ -39,21 +39,21 @@ namespace JalnoVel.Core.Tasks.ErrorHandler
                 string recordDelimiter = taskProperties.RecordDelimiter;
                 string fileContent = string.Empty;
                 // A null body deserializes to null and writes an empty file.
-                FlatFile outflatfile = JsonConvert.DeserializeObject<FlatFile>(input.MessageBodyJson);
-                if (outflatfile != null)
+                FlatFile flatFile = JsonConvert.DeserializeObject<FlatFile>(input.MessageBodyJson);
+                if (flatFile != null)
                 {
-                    if (outflatfile.Headers != null)
+                    if (flatFile.Headers != null)
                     {
-                        foreach (string header in outflatfile.Headers)
+                        foreach (string header in flatFile.Headers)
                         {
                             
                             fileContent += header + recordDelimiter;
                         }
                     }
 
-                    if (outflatfile.Rows != null)
+                    if (flatFile.Rows != null)
                     {
-                        foreach (DataRow dataRow in outflatfile.Rows)
+                        foreach (DataRow dataRow in flatFile.Rows)
                         {
                             if (dataRow.Cells != null)
                             {
@@ -69,9 +69,9 @@ namespace JalnoVel.Core.Tasks.ErrorHandler
                         }
                     }
 
-                    if (outflatfile.Footers != null)
+                    if (flatFile.Footers != null)
                     {
-                        foreach (string footer in outflatfile.Footers)
+                        foreach (string footer in flatFile.Footers)
                         {
 
                             fileContent += footer + recordDelimiter;

@@ -61,12 +61,12 @@ namespace JalnoVel.Core.Tasks.ErrorHandler
                     command.CommandType = CommandType.StoredProcedure;
                     if (config.StoredProcedureParamaters != null)
                     {
-                        foreach (var sproc in config.StoredProcedureParamaters)
+                        foreach (var param in config.StoredProcedureParamaters)
                         {
                             // Each configured parameter name gets an "@" prefix and is bound as
                             // input only.
-                            command.Parameters.AddWithValue("@" + sproc.Name, sproc.Value);
-                            command.Parameters["@" + sproc.Name].Direction = ParameterDirection.Input;
+                            command.Parameters.AddWithValue("@" + param.Name, param.Value);
+                            command.Parameters["@" + param.Name].Direction = ParameterDirection.Input;
                         }
                     }
                 }
@@ -79,25 +79,25 @@ namespace JalnoVel.Core.Tasks.ErrorHandler
                 List<Record> records = null;
                 while (sqlData.Read())
                 {
-                    var n = new Record();
+                    var record = new Record();
                     for (int i = 0; i < sqlData.FieldCount; i++)
                     {
                         string fieldName = sqlData.GetName(i);
                         object value = sqlData.IsDBNull(i) ? null : sqlData.GetValue(i);
                         // A row with zero columns keeps Fields null.
-                        if (n.Fields == null)
+                        if (record.Fields == null)
                         {
-                            n.Fields = new Dictionary<string, object>();
+                            record.Fields = new Dictionary<string, object>();
                         }
                         // Dictionary.Add throws on a repeated column name, so a result set with
                         // two columns of the same name fails the task.
-                        n.Fields.Add(fieldName, value);
+                        record.Fields.Add(fieldName, value);
                     }
                     if (records == null)
                     {
                         records = new List<Record>();
                     }
-                    records.Add(n);
+                    records.Add(record);
                 }
 
                 JToken jObject = JToken.Parse(ret.MessageBodyJson);

@@ -59,11 +59,11 @@ namespace JalnoVel.Core.Tasks.ErrorHandler
                     command.CommandType = CommandType.StoredProcedure;
                     if (config.StoredProcedureParamaters != null)
                     {
-                        foreach (var sproc in config.StoredProcedureParamaters)
+                        foreach (var param in config.StoredProcedureParamaters)
                         {
                             // Parameter names gain an "@" prefix and are bound as input only.
-                            command.Parameters.AddWithValue("@" + sproc.Name, sproc.Value);
-                            command.Parameters["@" + sproc.Name].Direction = ParameterDirection.Input;
+                            command.Parameters.AddWithValue("@" + param.Name, param.Value);
+                            command.Parameters["@" + param.Name].Direction = ParameterDirection.Input;
                         }
                     }
                 }

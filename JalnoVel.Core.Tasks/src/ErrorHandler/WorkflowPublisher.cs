@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 namespace JalnoVel.Core.Tasks.ErrorHandler
 {
     /// <summary>
-    /// Republishes the unchanged message body to another workflow through the bridge client.
+    /// Republishes the unchanged message body to another workflow through JalnoVelClient.
     /// </summary>
     public class WorkflowPublisher : IErrorHandlerTask
     {
@@ -24,9 +24,9 @@ namespace JalnoVel.Core.Tasks.ErrorHandler
                 // No field is checked here; missing settings surface only as whatever the client
                 // throws, reported as Failure.
                 WFConfig config = JsonConvert.DeserializeObject<WFConfig>(taskPropertiesJson);
-                JalnoVelClient bridge = new JalnoVelClient(config.ConnectionString);
+                JalnoVelClient client = new JalnoVelClient(config.ConnectionString);
                 // Success means the publish call returned without an exception.
-                bridge.PublishWorkflow(config.ApplicationDomainName, config.WorkflowTypeName, config.PublisherIdentity, config.PublisherSecret, input.MessageBodyJson, config.CustomProperties);
+                client.PublishWorkflow(config.ApplicationDomainName, config.WorkflowTypeName, config.PublisherIdentity, config.PublisherSecret, input.MessageBodyJson, config.CustomProperties);
                 ret.Status = TaskStatus.Success;
             }
             catch (Exception ex)

@@ -37,12 +37,12 @@ namespace JalnoVel.Core.Tasks.ErrorNotification
                 string recordDelimiter = taskProperties.RecordDelimiter;
                 string fileContent = string.Empty;
                 // A null message body deserializes to null and writes an empty file.
-                FlatFile outflatfile = JsonConvert.DeserializeObject<FlatFile>(input.MessageBodyJson);
-                if (outflatfile != null)
+                FlatFile flatFile = JsonConvert.DeserializeObject<FlatFile>(input.MessageBodyJson);
+                if (flatFile != null)
                 {
-                    if (outflatfile.Headers != null)
+                    if (flatFile.Headers != null)
                     {
-                        foreach (string header in outflatfile.Headers)
+                        foreach (string header in flatFile.Headers)
                         {
 
                             // Headers and footers are written one per record, each followed by the
@@ -51,9 +51,9 @@ namespace JalnoVel.Core.Tasks.ErrorNotification
                         }
                     }
 
-                    if (outflatfile.Rows != null)
+                    if (flatFile.Rows != null)
                     {
-                        foreach (DataRow dataRow in outflatfile.Rows)
+                        foreach (DataRow dataRow in flatFile.Rows)
                         {
                             if (dataRow.Cells != null)
                             {
@@ -69,9 +69,9 @@ namespace JalnoVel.Core.Tasks.ErrorNotification
                         }
                     }
 
-                    if (outflatfile.Footers != null)
+                    if (flatFile.Footers != null)
                     {
-                        foreach (string footer in outflatfile.Footers)
+                        foreach (string footer in flatFile.Footers)
                         {
 
                             fileContent += footer + recordDelimiter;

@@ -39,20 +39,20 @@ namespace JalnoVel.Core.Tasks.Subscriber
                 string result = string.Empty;
 
                 // A body that deserializes to null writes an empty file.
-                FlatFile input1 = JsonConvert.DeserializeObject<FlatFile>(input.MessageBodyJson);
-                if(input1 != null)
+                FlatFile flatFile = JsonConvert.DeserializeObject<FlatFile>(input.MessageBodyJson);
+                if(flatFile != null)
                 {
                     // Headers and footers are written as whole lines, never split into fields.
-                    if(input1.Headers != null)
+                    if(flatFile.Headers != null)
                     {
-                        foreach(var header in input1.Headers)
+                        foreach(var header in flatFile.Headers)
                         {
                             result = result + header + recordDelimiter;
                         }
                     }
-                    if(input1.Rows != null)
+                    if(flatFile.Rows != null)
                     {
-                        foreach(var row in input1.Rows)
+                        foreach(var row in flatFile.Rows)
                         {
                             // A row with null Cells is skipped entirely, so no empty line is
                             // written for it.
@@ -69,9 +69,9 @@ namespace JalnoVel.Core.Tasks.Subscriber
                             }
                         }
                     }
-                    if(input1.Footers != null)
+                    if(flatFile.Footers != null)
                     {
-                        foreach(var footer in input1.Footers)
+                        foreach(var footer in flatFile.Footers)
                         {
                             result = result + footer + recordDelimiter;
                         }
