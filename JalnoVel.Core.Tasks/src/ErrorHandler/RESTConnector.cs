@@ -1,4 +1,3 @@
-using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -20,7 +19,6 @@ namespace JalnoVel.Core.Tasks.ErrorHandler
         public TaskMessage Run(TaskMessage input, string taskPropertiesJson)
         {
             TaskMessage ret = input;
-            MySqlConnection sqlConn = null;
 
             try
             {
@@ -63,8 +61,7 @@ namespace JalnoVel.Core.Tasks.ErrorHandler
                     {
                         using (var streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
                         {
-                            string json = config.Body;
-                            streamWriter.Write(json);
+                            streamWriter.Write(config.Body);
                             streamWriter.Flush();
                             streamWriter.Close();
                         }
@@ -102,13 +99,6 @@ namespace JalnoVel.Core.Tasks.ErrorHandler
             {
                 ret.Status = TaskStatus.Failure;
                 ret.ErrorMessage = ex.Message;
-            }
-            finally
-            {
-                if (sqlConn != null && sqlConn.State == ConnectionState.Open)
-                {
-                    sqlConn.Close();
-                }
             }
 
             return ret;

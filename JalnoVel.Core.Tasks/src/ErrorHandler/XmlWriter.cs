@@ -36,15 +36,11 @@ namespace JalnoVel.Core.Tasks.ErrorHandler
                     rootElement = config.RootElementName;
                 }
 
-
-                string fileName = config.FileName;
-
-
                 // The root name is needed because a JSON object with several top-level properties
                 // has no single XML root otherwise.
                 XmlDocument xmlDoc = JsonConvert.DeserializeXmlNode(input.MessageBodyJson, rootElement);
                 // InnerXml carries no indentation, so the file is one line.
-                File.WriteAllText(fileName, xmlDoc.InnerXml);
+                File.WriteAllText(config.FileName, xmlDoc.InnerXml);
 
                 ret.Status = TaskStatus.Success;
             }

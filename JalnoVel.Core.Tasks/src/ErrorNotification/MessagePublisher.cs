@@ -11,7 +11,6 @@ namespace JalnoVel.Core.Tasks.ErrorNotification
     {
         public void Run(TaskMessage input, string taskPropertiesJson)
         {
-            TaskMessage output = new TaskMessage();
             try
             {
                 if (string.IsNullOrEmpty(taskPropertiesJson))

@@ -47,8 +47,7 @@ namespace JalnoVel.Core.Tasks.ErrorNotification
                     {
                         using (StreamWriter streamWriter = new StreamWriter(request.GetRequestStream()))
                         {
-                            string json = taskProperties.Body;
-                            streamWriter.Write(json);
+                            streamWriter.Write(taskProperties.Body);
                             streamWriter.Flush();
                             streamWriter.Close();
                         }
@@ -61,8 +60,7 @@ namespace JalnoVel.Core.Tasks.ErrorNotification
                 {
                     using (StreamWriter streamWriter = new StreamWriter(request.GetRequestStream()))
                     {
-                        string json = input.MessageBodyJson;
-                        streamWriter.Write(json);
+                        streamWriter.Write(input.MessageBodyJson);
                         streamWriter.Flush();
                         streamWriter.Close();
                     }

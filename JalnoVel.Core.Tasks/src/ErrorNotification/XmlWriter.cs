@@ -30,11 +30,10 @@ namespace JalnoVel.Core.Tasks.ErrorNotification
                     rootName = taskProperties.RootElementName;
                 }
 
-                string destinationFile = taskProperties.FileName;
                 // The root name wraps the body so JSON with several top-level properties still
                 // forms one XML root.
                 XmlDocument doc = JsonConvert.DeserializeXmlNode(input.MessageBodyJson,rootName);
-                File.WriteAllText(destinationFile, doc.InnerXml);
+                File.WriteAllText(taskProperties.FileName, doc.InnerXml);
             }
             catch(Exception ex)
             {

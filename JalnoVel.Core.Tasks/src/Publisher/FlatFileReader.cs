@@ -99,9 +99,8 @@ namespace JalnoVel.Core.Tasks.Publisher
                         }
                         else
                         {
-                            var delimitersForFieldSplit = taskConfig.FieldDelimiter;
                             // Fields are not unquoted; a delimiter inside quotes still splits.
-                            string[] columns = row.Split(delimitersForFieldSplit.ToArray(), StringSplitOptions.None);
+                            string[] columns = row.Split(taskConfig.FieldDelimiter.ToArray(), StringSplitOptions.None);
                             if(columns != null)
                             {
                                 DataRow dataRow = null;

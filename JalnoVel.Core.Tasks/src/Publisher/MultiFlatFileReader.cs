@@ -119,10 +119,9 @@ namespace JalnoVel.Core.Tasks.Publisher
                     }
                     else
                     {
-                        var delimitersForFieldSplit = taskConfig.FieldDelimiter;
                         // An empty row still gives one empty cell, since splitting "" returns one
                         // element.
-                        string[] columns = row.Split(delimitersForFieldSplit.ToArray(), StringSplitOptions.None);
+                        string[] columns = row.Split(taskConfig.FieldDelimiter.ToArray(), StringSplitOptions.None);
                         if (columns != null)
                         {
                             DataRow dataRow = null;

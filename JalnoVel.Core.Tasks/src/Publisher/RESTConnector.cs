@@ -49,8 +49,7 @@ namespace JalnoVel.Core.Tasks.Publisher
                     {
                         using (var streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
                         {
-                            string json = taskConfig.Body;
-                            streamWriter.Write(json);
+                            streamWriter.Write(taskConfig.Body);
                             streamWriter.Flush();
                             streamWriter.Close();
                         }

@@ -35,8 +35,7 @@ namespace JalnoVel.Core.Tasks.Publisher
                         // loading.
                         doc.XmlResolver = null;
                         doc.LoadXml(fileContent);
-                        string result = JsonConvert.SerializeXmlNode(doc.DocumentElement);
-                        taskMessage.MessageBodyJson = result;
+                        taskMessage.MessageBodyJson = JsonConvert.SerializeXmlNode(doc.DocumentElement);
                         // The file is deleted only after parsing succeeds; a bad file stops the
                         // loop and stays on disk.
                         File.Delete(file);

@@ -28,9 +28,7 @@ namespace JalnoVel.Core.Tasks.Publisher
                 // External resources are not resolved while loading.
                 doc.XmlResolver = null;
                 doc.LoadXml(fileContent);
-                string result = JsonConvert.SerializeXmlNode(doc.DocumentElement);
-
-                taskMessage.MessageBodyJson = result;
+                taskMessage.MessageBodyJson = JsonConvert.SerializeXmlNode(doc.DocumentElement);
 
                 File.Delete(taskConfig.FileName);
                 taskMessage.Status = TaskStatus.Success;

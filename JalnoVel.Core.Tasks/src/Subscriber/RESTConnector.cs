@@ -49,8 +49,7 @@ namespace JalnoVel.Core.Tasks.Subscriber
                         // The body must be written before GetResponse, which sends the request.
                         using (var streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
                         {
-                            string json = taskConfig.Body;
-                            streamWriter.Write(json);
+                            streamWriter.Write(taskConfig.Body);
                             streamWriter.Flush();
                             streamWriter.Close();
                         }

@@ -29,12 +29,11 @@ namespace JalnoVel.Core.Tasks.Subscriber
                 {
                     rootElementName = taskConfig.RootElementName;
                 }
-                string fileName = taskConfig.FileName;
                 // The root name wraps the JSON; a JSON object whose properties are not valid
                 // element names throws here.
                 XmlDocument data = JsonConvert.DeserializeXmlNode(input.MessageBodyJson, rootElementName);
                 // InnerXml has no indentation and overwrites any existing file.
-                File.WriteAllText(fileName, data.InnerXml);
+                File.WriteAllText(taskConfig.FileName, data.InnerXml);
             }
             catch (Exception ex)
             {

@@ -32,12 +32,11 @@ namespace JalnoVel.Core.Tasks.Workflow
                     rootName = taskProperties.RootElementName;
                 }
 
-                string destinationFile = taskProperties.FileName;
                 // The root name wraps the body so JSON with several top-level properties still
                 // forms one XML root.
                 XmlDocument doc = JsonConvert.DeserializeXmlNode(input.MessageBodyJson, rootName);
                 // InnerXml has no declaration; an existing file is replaced.
-                File.WriteAllText(destinationFile, doc.InnerXml);
+                File.WriteAllText(taskProperties.FileName, doc.InnerXml);
                 output.Status = TaskStatus.Success;
             }
             catch(Exception ex)
