@@ -13,7 +13,7 @@ namespace JalnoVel.Listener
 {
     partial class ListenerService : ServiceBase
     {
-        #region Properitires
+        #region Properties
 
         private Thread workerThread;
         volatile bool stopping;
@@ -94,18 +94,18 @@ namespace JalnoVel.Listener
                             // Null properties pass to the task as null, not as the text "null".
                             string taskPropertiesString = messageType.TaskProperties == null ? null : JsonConvert.SerializeObject(messageType.TaskProperties);
                             
-                            foreach (TaskMessage rerult in publisherTask.Run(taskPropertiesString))
+                            foreach (TaskMessage result in publisherTask.Run(taskPropertiesString))
                             {
                                 // Only successful results are published; any other status only
                                 // logs its error message.
-                                if (rerult.Status == TaskStatus.Success)
+                                if (result.Status == TaskStatus.Success)
                                 {
-                                    PublishTask(_applicationDomain, messageType.MessageTypeName, messageType.idTask, rerult.MessageBodyJson, rerult.MessageCustomProperties,
+                                    PublishTask(_applicationDomain, messageType.MessageTypeName, messageType.idTask, result.MessageBodyJson, result.MessageCustomProperties,
                                         messageType.AssemblyName, messageType.AssemblyVersion, messageType.ClassName);
                                 }
                                 else
                                 {
-                                    EventLog.WriteEntry("JalnoVel.ListenerService", rerult.ErrorMessage, EventLogEntryType.Error);
+                                    EventLog.WriteEntry("JalnoVel.ListenerService", result.ErrorMessage, EventLogEntryType.Error);
                                 }
                             }
                         }

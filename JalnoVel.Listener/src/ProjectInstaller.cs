@@ -16,10 +16,10 @@ namespace JalnoVel.Listener
             // The path is relative to the current directory at install time, and the file must
             // hold a ServiceName.
             var json = File.ReadAllText("ServiceInstall.json");
-            ServiceInstallConfig message = JsonConvert.DeserializeObject<ServiceInstallConfig>(json);
+            ServiceInstallConfig config = JsonConvert.DeserializeObject<ServiceInstallConfig>(json);
             // Overrides the designer's fixed service name, so one build can be installed several
             // times under different names.
-            this.ListenerInstaller.ServiceName = message.ServiceName;
+            this.ListenerInstaller.ServiceName = config.ServiceName;
         }
 
         private void ListenerInstaller_AfterInstall(object sender, InstallEventArgs e)
