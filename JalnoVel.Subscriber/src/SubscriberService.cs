@@ -96,7 +96,7 @@ namespace JalnoVel.Subscriber
                             string taskPropertiesJson = JsonConvert.SerializeObject(messageType.TaskProperties);
 
                             TaskMessage taskMessage = new TaskMessage();
-                            taskMessage.MessageBodyJson= JsonConvert.SerializeObject((JObject)messageType.Body);
+                            taskMessage.MessageBodyJson= JsonConvert.SerializeObject(messageType.Body);
                             // Null when the message has no custom properties, not an empty
                             // dictionary.
                             taskMessage.MessageCustomProperties = DeSerializeCustomProperties(messageType.CustomProperties);
@@ -166,11 +166,11 @@ namespace JalnoVel.Subscriber
                 cmd.Parameters["@TaskID"].Direction = ParameterDirection.Input;
                 cmd.Parameters.AddWithValue("@MessageID", message.idMessage);
                 cmd.Parameters["@MessageID"].Direction = ParameterDirection.Input;
-                cmd.Parameters.AddWithValue("@MessageBody", message.Body != null ? JsonConvert.SerializeObject((JObject)message.Body) : null);
+                cmd.Parameters.AddWithValue("@MessageBody", message.Body != null ? JsonConvert.SerializeObject(message.Body) : null);
                 cmd.Parameters["@MessageBody"].Direction = ParameterDirection.Input;
                 cmd.Parameters.AddWithValue("@MessageTypeID", message.idMessageType);
                 cmd.Parameters["@MessageTypeID"].Direction = ParameterDirection.Input;
-                cmd.Parameters.AddWithValue("@CustomProperties", message.CustomProperties != null ? JsonConvert.SerializeObject((JObject)message.CustomProperties) : null);
+                cmd.Parameters.AddWithValue("@CustomProperties", message.CustomProperties != null ? JsonConvert.SerializeObject(message.CustomProperties) : null);
                 cmd.Parameters["@CustomProperties"].Direction = ParameterDirection.Input;
 
                 conn.Open();
@@ -270,7 +270,7 @@ namespace JalnoVel.Subscriber
         /// the whole serialized message, so Evaluator and Evaluated can pull values from it; an
         /// unknown operator yields false.
         /// </summary>
-        private bool MessagePassesCoditions(MessageType message)
+        private bool MessagePassesConditions(MessageType message)
         {
             bool messagePassedCondition = false;
 
@@ -339,11 +339,11 @@ namespace JalnoVel.Subscriber
         private bool ConfirmPull(MessageType message)
         {
             MySqlConnection conn = null;
-            bool returnBool = false;
+            bool confirmed = false;
             try
             {
                 
-                if (MessagePassesCoditions(message))
+                if (MessagePassesConditions(message))
                 {
                     conn = new MySqlConnection(_connectionString);
                     MySqlCommand cmd = new MySqlCommand("Orchestration_ConfirmPullMessage", conn);
@@ -353,9 +353,9 @@ namespace JalnoVel.Subscriber
                     cmd.Parameters["@in_UniqueID"].Direction = ParameterDirection.Input;
                     cmd.Parameters.AddWithValue("@MessageID", message.idMessage);
                     cmd.Parameters["@MessageID"].Direction = ParameterDirection.Input;
-                    cmd.Parameters.AddWithValue("@MessageBody", message.Body!=null?JsonConvert.SerializeObject((JObject)message.Body):null);
+                    cmd.Parameters.AddWithValue("@MessageBody", message.Body!=null?JsonConvert.SerializeObject(message.Body):null);
                     cmd.Parameters["@MessageBody"].Direction = ParameterDirection.Input;
-                    cmd.Parameters.AddWithValue("@MessageTypeID", (int)message.idMessageType);
+                    cmd.Parameters.AddWithValue("@MessageTypeID", message.idMessageType);
                     cmd.Parameters["@MessageTypeID"].Direction = ParameterDirection.Input;
                     cmd.Parameters.AddWithValue("@SubscriberIdentity", "TaskID=" + message.idTask.ToString());
                     cmd.Parameters["@SubscriberIdentity"].Direction = ParameterDirection.Input;
@@ -363,7 +363,7 @@ namespace JalnoVel.Subscriber
                     conn.Open();
                     cmd.ExecuteNonQuery();
 
-                    returnBool = true;
+                    confirmed = true;
                 }                
 
             }
@@ -378,7 +378,7 @@ namespace JalnoVel.Subscriber
                     conn.Close();
                 }
             }
-            return returnBool;
+            return confirmed;
         }
     }
 }
