@@ -132,11 +132,11 @@ namespace JalnoVel.Workflow
                                 // cycle.
                                 if (nextBLTask != null)
                                 {
-                                    TechnicalTask task2 = GetTechnicalTask(nextBLTask.TaskID);
-                                    string assemblyName = task2.AssemblyName;
-                                    string className = task2.ClassName;
-                                    string assemblyVersion = task2.AssemblyVersion;
-                                    IIncommingTask incommingTask = (IIncommingTask)Activator.CreateInstance(Assembly.Load(new AssemblyName(assemblyName + ", Version=" + assemblyVersion)).GetType(className));
+                                    TechnicalTask technicalTask = GetTechnicalTask(nextBLTask.TaskID);
+                                    string assemblyName = technicalTask.AssemblyName;
+                                    string className = technicalTask.ClassName;
+                                    string assemblyVersion = technicalTask.AssemblyVersion;
+                                    IIncommingTask incomingTask = (IIncommingTask)Activator.CreateInstance(Assembly.Load(new AssemblyName(assemblyName + ", Version=" + assemblyVersion)).GetType(className));
                                     // A null TaskProperties is passed to the plugin as null rather
                                     // than as the string "null", and the transform is skipped.
                                     string taskPropsJson = nextBLTask.TaskProperties == null ? null : JsonConvert.SerializeObject(nextBLTask.TaskProperties);
@@ -149,19 +149,19 @@ namespace JalnoVel.Workflow
                                         // properties or step data.
                                         taskPropsJson = JsonTransformer.Transform(taskPropsJson, workflowMessageObject);
                                     }
-                                    TaskMessage incommingTOutput = incommingTask.Run(taskPropsJson);
-                                    if (incommingTOutput != null)
+                                    TaskMessage incomingTaskOutput = incomingTask.Run(taskPropsJson);
+                                    if (incomingTaskOutput != null)
                                     {
                                         // Only a Success result restarts the workflow. A null output
                                         // or any other status leaves it waiting, and it is polled
                                         // again on the next cycle.
-                                        if (incommingTOutput.Status == TaskStatus.Success)
+                                        if (incomingTaskOutput.Status == TaskStatus.Success)
                                         {
                                             // The incoming task's output body replaces the
                                             // workflow's message body before the restart is
                                             // recorded.
-                                            waitingWorkflow.MessageBody = JObject.Parse(incommingTOutput.MessageBodyJson);
-                                            RestartWaitingWOrkflow(waitingWorkflow);
+                                            waitingWorkflow.MessageBody = JObject.Parse(incomingTaskOutput.MessageBodyJson);
+                                            RestartWaitingWorkflow(waitingWorkflow);
                                         }
                                     }
                                 }
@@ -240,7 +240,7 @@ namespace JalnoVel.Workflow
                                     pulledTask.MessageBody = pulledBody;
                                     // A step with no RunCondition always runs. A step whose
                                     // condition fails is skipped without publishing anything.
-                                    if (MessagePassesCoditions(pulledTask, blTask))
+                                    if (MessagePassesConditions(pulledTask, blTask))
                                     {
                                         TechnicalTask task = GetTechnicalTask(blTask.TaskID);
                                         string assemblyName = task.AssemblyName;
@@ -277,7 +277,7 @@ namespace JalnoVel.Workflow
                                                 // TaskException carrying this step's message. That
                                                 // routes it to the retry and handler path instead of
                                                 // the generic log.
-                                                taskOutput = (TaskMessage)workflowTask.Run(taskMessage, taskPropsJson);
+                                                taskOutput = workflowTask.Run(taskMessage, taskPropsJson);
                                             }
                                             catch (Exception Ex)
                                             {
@@ -399,7 +399,7 @@ namespace JalnoVel.Workflow
                                             SplitTaskMessage taskOutput = null;
                                             try
                                             {
-                                                taskOutput = (SplitTaskMessage)workflowTask.Run(taskMessage, taskPropsJson);
+                                                taskOutput = workflowTask.Run(taskMessage, taskPropsJson);
                                             }
                                             catch (Exception Ex)
                                             {
@@ -505,14 +505,13 @@ namespace JalnoVel.Workflow
                             {
                                 // call on failure task handle
                                 BusinessLogic BL = pulledTask.BusinessLogic.ToObject<BusinessLogic>();
-                                int taskId2 = 0;
-                                taskId2 = FindTaskIDByIdentifier(Ex.ErrorTask.OnFailure, BL);
+                                int onFailureTaskID = FindTaskIDByIdentifier(Ex.ErrorTask.OnFailure, BL);
                                 // FindTaskIDByIdentifier returns 0 when the handler identifier is
                                 // not found. In that case, nothing is run or published for this
                                 // failure, and it is only logged.
-                                if (taskId2 != 0)
+                                if (onFailureTaskID != 0)
                                 {
-                                    TechnicalTask task = GetTechnicalTask(taskId2);
+                                    TechnicalTask task = GetTechnicalTask(onFailureTaskID);
                                     string assemblyName = task.AssemblyName;
                                     string className = task.ClassName;
                                     string assemblyVersion = task.AssemblyVersion;
@@ -773,17 +772,17 @@ namespace JalnoVel.Workflow
         /// Get next task Id based on the Task numbering.
         /// </summary>
         /// <param name="BL">Business Logic</param>
-        /// <param name="nextTaskIdentfiers">List of Task Identifiers</param>
+        /// <param name="nextTaskIdentifiers">List of Task Identifiers</param>
         /// <returns>List of Task Identifiers based on passed ones</returns>
-        private List<BLTask> FindNextTaskID(BusinessLogic BL, List<string> nextTaskIdentfiers)
+        private List<BLTask> FindNextTaskID(BusinessLogic BL, List<string> nextTaskIdentifiers)
         {
             List<BLTask> bltaskIds = null;
 
-            foreach (string nextTaskIdentfier in nextTaskIdentfiers)
+            foreach (string nextTaskIdentifier in nextTaskIdentifiers)
             {
                 foreach (Task t in BL.Tasks)
                 {
-                    if (t.Identifier.ToLower() == nextTaskIdentfier.ToLower())
+                    if (t.Identifier.ToLower() == nextTaskIdentifier.ToLower())
                     {
                         if (bltaskIds == null) { bltaskIds = new List<BLTask>(); }
                         BLTask bltask = new BLTask();
@@ -920,7 +919,7 @@ namespace JalnoVel.Workflow
         /// <summary>
         /// Restarting a waiting workflo to restart.
         /// </summary>
-        private void RestartWaitingWOrkflow(Workflow message)
+        private void RestartWaitingWorkflow(Workflow message)
         {
             MySqlConnection con = null;
             try
@@ -1150,7 +1149,7 @@ namespace JalnoVel.Workflow
         /// Operator, Evaluator and Evaluated. Operator names are case-insensitive. An unknown
         /// operator leaves the result false, which means the step does not run.
         /// </summary>
-        private bool MessagePassesCoditions(Workflow message, BLTask blTask)
+        private bool MessagePassesConditions(Workflow message, BLTask blTask)
         {
             bool condPassed = false;
             JObject conditionExp = FindConditionExpression(message, blTask);
