@@ -603,7 +603,7 @@ namespace JalnoVel.ManagementConsole
 			}
 			else if (str == "Transformers")
 			{
-				treeViewItemTransfomers.Items.Clear();
+				treeViewItemTransformers.Items.Clear();
 
 				var transformers = _dataSource.GetTransformers(_connectionString);
 				foreach (var transformer in transformers)
@@ -612,7 +612,7 @@ namespace JalnoVel.ManagementConsole
 					// Transformers are listed by ID, not by name.
 					itemTransformer.Header = transformer.ID;
 					itemTransformer.Tag = transformer;
-					treeViewItemTransfomers.Items.Add(itemTransformer);
+					treeViewItemTransformers.Items.Add(itemTransformer);
 				}
 				propertyGrid.SelectedObject = new object();
 			}
@@ -623,10 +623,10 @@ namespace JalnoVel.ManagementConsole
 				var activemessages = _dataSource.GetActiveMessages(_connectionString);
 				foreach (ActiveMessage activemessage in activemessages)
 				{
-					TreeViewItem itemaActiveMessage = new TreeViewItem();
-					itemaActiveMessage.Header = activemessage.idMessage;
-					itemaActiveMessage.Tag = activemessage;
-					treeViewItemTracking_ActiveMessages.Items.Add(itemaActiveMessage);
+					TreeViewItem itemActiveMessage = new TreeViewItem();
+					itemActiveMessage.Header = activemessage.idMessage;
+					itemActiveMessage.Tag = activemessage;
+					treeViewItemTracking_ActiveMessages.Items.Add(itemActiveMessage);
 				}
 				propertyGrid.SelectedObject = new object();
 			}
@@ -641,10 +641,10 @@ namespace JalnoVel.ManagementConsole
 				var orphans = _dataSource.GetOrphans(_connectionString);
 				foreach (OrphanedMessage orphan in orphans)
 				{
-					TreeViewItem itemaOrphanMessage = new TreeViewItem();
-					itemaOrphanMessage.Header = orphan.idMessage;
-					itemaOrphanMessage.Tag = orphan;
-					treeViewItemTracking_OrphanMessages.Items.Add(itemaOrphanMessage);
+					TreeViewItem itemOrphanMessage = new TreeViewItem();
+					itemOrphanMessage.Header = orphan.idMessage;
+					itemOrphanMessage.Tag = orphan;
+					treeViewItemTracking_OrphanMessages.Items.Add(itemOrphanMessage);
 				}
 				propertyGrid.SelectedObject = new object();
 			}
@@ -655,10 +655,10 @@ namespace JalnoVel.ManagementConsole
 				var activeWorkflows = _dataSource.GetActiveWorkflows(_connectionString);
 				foreach (ActiveWorkflow activeWorkflow in activeWorkflows)
 				{
-					TreeViewItem itemaActiveWorkFlow = new TreeViewItem();
-					itemaActiveWorkFlow.Header = activeWorkflow.idWorkflow;
-					itemaActiveWorkFlow.Tag = activeWorkflow;
-					treeViewItemTracking_ActiveWF.Items.Add(itemaActiveWorkFlow);
+					TreeViewItem itemActiveWorkflow = new TreeViewItem();
+					itemActiveWorkflow.Header = activeWorkflow.idWorkflow;
+					itemActiveWorkflow.Tag = activeWorkflow;
+					treeViewItemTracking_ActiveWF.Items.Add(itemActiveWorkflow);
 				}
 				propertyGrid.SelectedObject = new object();
 			}
@@ -669,10 +669,10 @@ namespace JalnoVel.ManagementConsole
 				var orphanWorkflows = _dataSource.GetOrphanWorkflows(_connectionString);
 				foreach (ActiveWorkflow orphanWorkflow in orphanWorkflows)
 				{
-					TreeViewItem itemaOrphanWorkflow = new TreeViewItem();
-					itemaOrphanWorkflow.Header = orphanWorkflow.idWorkflow;
-					itemaOrphanWorkflow.Tag = orphanWorkflow;
-					treeViewItemTracking_OrphanWF.Items.Add(itemaOrphanWorkflow);
+					TreeViewItem itemOrphanWorkflow = new TreeViewItem();
+					itemOrphanWorkflow.Header = orphanWorkflow.idWorkflow;
+					itemOrphanWorkflow.Tag = orphanWorkflow;
+					treeViewItemTracking_OrphanWF.Items.Add(itemOrphanWorkflow);
 				}
 				propertyGrid.SelectedObject = new object();
 			}
@@ -683,12 +683,12 @@ namespace JalnoVel.ManagementConsole
 				var historyMessageIds = _dataSource.GetMessageIDsFromHistory(_connectionString);
 				foreach (var historyMessageId in historyMessageIds)
 				{
-					TreeViewItem itemaOrphanWorkflow = new TreeViewItem();
-					itemaOrphanWorkflow.Header = historyMessageId;
+					TreeViewItem itemHistoryMessage = new TreeViewItem();
+					itemHistoryMessage.Header = historyMessageId;
 					// History nodes carry the bare id string as Tag. The string check further down
 					// relies on this to tell them apart from model objects.
-					itemaOrphanWorkflow.Tag = historyMessageId;
-					treeViewItemTracking_Message_History.Items.Add(itemaOrphanWorkflow);
+					itemHistoryMessage.Tag = historyMessageId;
+					treeViewItemTracking_Message_History.Items.Add(itemHistoryMessage);
 				}
 				propertyGrid.SelectedObject = new object();
 			}
@@ -700,10 +700,10 @@ namespace JalnoVel.ManagementConsole
 
 				foreach (var historyWorkflowId in historyWorkflowIds)
 				{
-					TreeViewItem itemaOrphanWorkflow = new TreeViewItem();
-					itemaOrphanWorkflow.Header = historyWorkflowId;
-					itemaOrphanWorkflow.Tag = historyWorkflowId;
-					treeViewItemTracking_WF_History.Items.Add(itemaOrphanWorkflow);
+					TreeViewItem itemHistoryWorkflow = new TreeViewItem();
+					itemHistoryWorkflow.Header = historyWorkflowId;
+					itemHistoryWorkflow.Tag = historyWorkflowId;
+					treeViewItemTracking_WF_History.Items.Add(itemHistoryWorkflow);
 				}
 				propertyGrid.SelectedObject = new object();
 			}
@@ -865,12 +865,12 @@ namespace JalnoVel.ManagementConsole
 		/// The lookup ignores case and returns null when no task matches. The Start task is not in
 		/// Tasks, so it is never found here.
 		/// </summary>
-		private Task FindTaskByIdentifier(JalnoVel.Workflow.BusinessLogic bl, string identfier)
+		private Task FindTaskByIdentifier(JalnoVel.Workflow.BusinessLogic bl, string identifier)
 		{
 			Task nextTask = null;
 			foreach (var task in bl.Tasks)
 			{
-				if (task.Identifier.ToLower() == identfier.ToLower())
+				if (task.Identifier.ToLower() == identifier.ToLower())
 				{
 					nextTask = task;
 					break;
@@ -1543,22 +1543,22 @@ namespace JalnoVel.ManagementConsole
 									}
 
 
-									Task task1 = new Task();
-									task1.Identifier = wfTaskDialogWindow.Identifier;
-									task1.IncommingTaskID = wfTaskDialogWindow.IncommingTask == null ? 0 : wfTaskDialogWindow.IncommingTask.idTask;
-									task1.IncommingTaskProperties = string.IsNullOrEmpty(wfTaskDialogWindow.IncomingTaskProperties) ? null : JObject.Parse(wfTaskDialogWindow.IncomingTaskProperties);
+									Task newTask = new Task();
+									newTask.Identifier = wfTaskDialogWindow.Identifier;
+									newTask.IncommingTaskID = wfTaskDialogWindow.IncomingTask == null ? 0 : wfTaskDialogWindow.IncomingTask.idTask;
+									newTask.IncommingTaskProperties = string.IsNullOrEmpty(wfTaskDialogWindow.IncomingTaskProperties) ? null : JObject.Parse(wfTaskDialogWindow.IncomingTaskProperties);
 									// Next is split on commas without trimming, so "A, B" gives
 									// "A" and " B".
-									task1.Next = string.IsNullOrEmpty(wfTaskDialogWindow.Next) ? null : wfTaskDialogWindow.Next.Split(',').ToList();
-									task1.OnFailure = string.IsNullOrEmpty(wfTaskDialogWindow.OnFailure) ? null : wfTaskDialogWindow.OnFailure;
-									task1.RunCondition = string.IsNullOrEmpty(wfTaskDialogWindow.RunCondition) ? null : JObject.Parse(wfTaskDialogWindow.RunCondition);
-									task1.TaskID = wfTaskDialogWindow.Task.idTask;
-									task1.TaskProperties = string.IsNullOrEmpty(wfTaskDialogWindow.Properties) ? null : JObject.Parse(wfTaskDialogWindow.Properties);
+									newTask.Next = string.IsNullOrEmpty(wfTaskDialogWindow.Next) ? null : wfTaskDialogWindow.Next.Split(',').ToList();
+									newTask.OnFailure = string.IsNullOrEmpty(wfTaskDialogWindow.OnFailure) ? null : wfTaskDialogWindow.OnFailure;
+									newTask.RunCondition = string.IsNullOrEmpty(wfTaskDialogWindow.RunCondition) ? null : JObject.Parse(wfTaskDialogWindow.RunCondition);
+									newTask.TaskID = wfTaskDialogWindow.Task.idTask;
+									newTask.TaskProperties = string.IsNullOrEmpty(wfTaskDialogWindow.Properties) ? null : JObject.Parse(wfTaskDialogWindow.Properties);
 									// Empty or non-numeric text gives -1. For example, "" → -1,
 									// "x" → -1, "3" → 3.
-									task1.TaskRetries = string.IsNullOrEmpty(wfTaskDialogWindow.Retry) ? -1 : !int.TryParse(wfTaskDialogWindow.Retry, out retry) ? -1 : retry;
+									newTask.TaskRetries = string.IsNullOrEmpty(wfTaskDialogWindow.Retry) ? -1 : !int.TryParse(wfTaskDialogWindow.Retry, out retry) ? -1 : retry;
 
-									businessLogic.Tasks.Add(task1);
+									businessLogic.Tasks.Add(newTask);
 
 									// The whole business logic, with the new task appended, is
 									// written back in one update and kept on the selected item, so
@@ -1845,10 +1845,9 @@ namespace JalnoVel.ManagementConsole
 			var result = dlg.ShowDialog();
 			if (result == true)
 			{
-				var xslt = dlg.Answer;
 				try
 				{
-					_dataSource.CreateTransformer(xslt, _connectionString);
+					_dataSource.CreateTransformer(dlg.Answer, _connectionString);
 					MessageBox.Show("Transformer created successfully");
 				}
 				catch (Exception ex)

@@ -23,11 +23,11 @@ namespace JalnoVel.ManagementConsole
         /// </summary>
         private void Window_ContentRendered(object sender, System.EventArgs e)
         {
-            this.txtAssmeblyName.SelectAll();
-            this.txtAssmeblyName.Focus();
+            this.txtAssemblyName.SelectAll();
+            this.txtAssemblyName.Focus();
         }
 
-        public string AssemblyName { get { return this.txtAssmeblyName.Text; } }
+        public string AssemblyName { get { return this.txtAssemblyName.Text; } }
         public string ClassName { get { return this.txtClassName.Text; } }
         public string AssemblyVersion { get { return this.txtAssemblyVersion.Text; } }
         /// <summary>

@@ -30,15 +30,15 @@ namespace JalnoVel.ManagementConsole
                 item.Tag = elem;
                 listTask.Items.Add(item);
 
-                ComboBoxItem item2 = new ComboBoxItem();
-                item2.Content = elem.Name;
-                item2.Tag = elem;
+                ComboBoxItem incomingTaskItem = new ComboBoxItem();
+                incomingTaskItem.Content = elem.Name;
+                incomingTaskItem.Tag = elem;
                 // A separate ComboBoxItem is needed for the second list because a WPF element can
                 // have only one parent. Both Tags refer to the same Task object.
-                listIncomingTask.Items.Add(item2);
+                listIncomingTask.Items.Add(incomingTaskItem);
             }
             // Preselecting the first task means Task is non-null after OK whenever any tasks were
-            // loaded. The incoming task has no default, so IncommingTask may be null.
+            // loaded. The incoming task has no default, so IncomingTask may be null.
             listTask.SelectedIndex = 0;
         }
 
@@ -64,7 +64,7 @@ namespace JalnoVel.ManagementConsole
             }
         }
 
-        public Task IncommingTask
+        public Task IncomingTask
         {
             get
             {

@@ -73,7 +73,7 @@ namespace JalnoVel.ManagementConsole.DataSource
 
         void RemoveSubscription(int idSubscription, string connectionString);
 
-        void RemovePublication(int idPubication, string connectionString);
+        void RemovePublication(int idPublication, string connectionString);
 
         void RemoveTask(int idTask, string connectionString);
 

@@ -680,10 +680,10 @@ namespace JalnoVel.ManagementConsole.DataSource
             con.Close();
         }
 
-        public void RemovePublication(int idPubication, string connectionString)
+        public void RemovePublication(int idPublication, string connectionString)
         {
             DbConnection con = new MySqlConnection(connectionString);
-            DbCommand com = new MySqlCommand("DELETE  FROM `publication` WHERE idPublication = " + idPubication.ToString(), (MySqlConnection)con);
+            DbCommand com = new MySqlCommand("DELETE  FROM `publication` WHERE idPublication = " + idPublication.ToString(), (MySqlConnection)con);
             com.CommandType = CommandType.Text;
             con.Open();
             com.ExecuteNonQuery();
